@@ -1,0 +1,45 @@
+using System;
+using Galbemex.Services.OPGateway.Shared;
+
+namespace Uninstall
+{
+	internal static class Program
+	{
+		private static void Main(string[] args)
+		{
+			// Fixed product code, wrapped in braces below to form the /X{code} argument msiexec
+			// expects; changing it uninstalls a different product or nothing.
+			string text = "AF8EDD04-1054-4A13-8C71-E7AB919E3CB8";
+			try
+			{
+				Console.Title = "Uninstall";
+				ProcessUtil.SetConsoleWindowVisibility(false, "Uninstall");
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine(ex);
+			}
+			// Runs even if hiding the window failed, since that error is caught separately.
+			try
+			{
+				Console.WriteLine("Starting uninstall Galbemex Cloud Gateway service");
+				// Only exactly one argument is forwarded; with none or several, msiexec runs with
+				// no extra options.
+				bool flag = args.Length == 1;
+				if (flag)
+				{
+					ProcessUtil.ExecuteCommandNoTimeout("msiexec.exe /X{" + text + "} " + args[0]);
+				}
+				else
+				{
+					ProcessUtil.ExecuteCommandNoTimeout("msiexec.exe /X{" + text + "}");
+				}
+				Console.WriteLine("Executed uninstall Galbemex Cloud Gateway service");
+			}
+			catch (Exception ex2)
+			{
+				Console.WriteLine(ex2);
+			}
+		}
+	}
+}
