@@ -120,7 +120,7 @@ namespace InstallerShared
          };
 
          //sets the proxy
-         ConnectionSettings httpProxy = HttpProxyHelper.ReadProxyValues(m_opgExeDir);
+         ConnectionSettings httpProxy = Galbemex.Services.OPGateway.Utils.HttpProxyHelper.ReadProxyValues(m_opgExeDir);
          // With no proxy values found, both property bags stay without proxy entries and the
          // connections are made directly.
          if (httpProxy == null)

@@ -54,7 +54,7 @@ namespace InstallerShared
                 GlobalDataStore.Instance.Log.Log(string.Format("Deleted {0}", mainOpenSshFolder));
 
                 currentStep = UpgradeSteps.CopyingNewVersionFiles;
-                SSHTunnel.GetOpenSshClient(InstallDir, Path.Combine(WixFolder, @"PreRequisitesInstaller\"));
+                SshTunnel.GetOpenSshClient(InstallDir, Path.Combine(WixFolder, @"PreRequisitesInstaller\"));
                 GlobalDataStore.Instance.Log.Log(string.Format("Copied {0} to {1}", installerCopyPath, InstallDir));
 
                 currentStep = UpgradeSteps.CopyingConfigurationFilesFromBackup;

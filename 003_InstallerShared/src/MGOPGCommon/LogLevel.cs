@@ -1,0 +1,9 @@
+namespace Galbemex.Services.MGOPGCommon.Shared
+{
+    public enum LogLevel
+    {
+        Info,
+        Error,
+        Failure
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Galbemex.Services.MGOPGCommon.Shared.Utilities
+{
+    public static class StringByteArrayConverter
+    {
+        public static byte[] Base64StringToByteArray(string base64) { throw new NotImplementedException(); }
+    }
+}
