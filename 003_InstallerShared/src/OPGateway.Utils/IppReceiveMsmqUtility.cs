@@ -1,12 +1,22 @@
-using System;
-using Galbemex.Services.MGOPGCommon.Shared;
-using Galbemex.Services.OPGateway.Shared;
+using System.Messaging;
 
 namespace Galbemex.Services.OPGateway.Utils
 {
+    /// <summary>
+    /// A private MSMQ queue of this machine, .\private$\&lt;name&gt;.
+    /// </summary>
     public class IppReceiveMsmqUtility
     {
-        public IppReceiveMsmqUtility(string queueName) { throw new NotImplementedException(); }
-        public void DeleteQueue() { throw new NotImplementedException(); }
+        private readonly string m_queuePath;
+
+        public IppReceiveMsmqUtility(string queueName)
+        {
+            m_queuePath = @".\private$\" + queueName;
+        }
+
+        public void DeleteQueue()
+        {
+            MessageQueue.Delete(m_queuePath);
+        }
     }
 }
