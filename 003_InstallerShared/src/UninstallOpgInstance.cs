@@ -160,7 +160,7 @@ namespace InstallerShared
 			{
 				// With no exe config, the OPGID is read from the per-instance opgid file.
 				// DeleteOPGCertificate deletes that same file.
-				var opgidFilepath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Visma\Galbemex Installer\opgid-" + this.InstName;
+				var opgidFilepath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Galbemex\Galbemex Installer\opgid-" + this.InstName;
 				if (!File.Exists(opgidFilepath))
 				{
 					throw new IPPException("129", "Could not get OPGID");
@@ -316,7 +316,7 @@ namespace InstallerShared
 					GlobalDataStore.Instance.Log.Log("Deleted VCG Certificate: " + m_opgCredentials.OPGCertKeyPair.OPGID);
 				}
 				// The opgid file is removed even when no certificate was found in the store.
-				var opgid4Path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Visma\Galbemex Installer\opgid-" + this.InstName;
+				var opgid4Path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Galbemex\Galbemex Installer\opgid-" + this.InstName;
 				GlobalDataStore.Instance.UninstallDataProp.DeleteFileIfExist(opgid4Path);
 			}
 			catch (Exception e)
