@@ -24,7 +24,7 @@ namespace Galbemex.Services.OPGateway.Utils
 
         public void SetOPGClientPrvKeyPermissions(string opgid, string instName)
         {
-            SetPermissions(X509FindType.FindBySubjectName, opgid, "VCG " + instName + " certificate " + opgid);
+            SetPermissions(X509FindType.FindBySubjectName, opgid, "VCG certificate " + opgid + " of instance '" + instName + "'");
         }
 
         private void SetPermissions(X509FindType findType, string findValue, string what)
