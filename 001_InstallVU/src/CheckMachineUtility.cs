@@ -1,13 +1,41 @@
-using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Microsoft.Deployment.WindowsInstaller;
+using Microsoft.Win32;
 
 namespace Galbemex.Services.OPGateway.OPIPPPlugin
 {
     public static class CheckMachineUtility
     {
-        public static bool IsOPGServiceInstalled() { throw new NotImplementedException(); }
-        public static IEnumerable<ProductInstallation> GetListProductsInstalled(string upgradeCode) { throw new NotImplementedException(); }
-        public static string GetOPGFolderPath() { throw new NotImplementedException(); }
+        private const string OPGServiceKey = @"System\CurrentControlSet\Services\OPGatewayService";
+
+        public static bool IsOPGServiceInstalled()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(OPGServiceKey))
+            {
+                return key != null;
+            }
+        }
+
+        /// <summary>
+        /// Read to the end before it is returned: the caller uninstalls while it walks the list, and
+        /// msi.dll enumerates by index, so a lazy walk would skip every second product.
+        /// </summary>
+        public static IEnumerable<ProductInstallation> GetListProductsInstalled(string upgradeCode)
+        {
+            return ProductInstallation.GetRelatedProducts(upgradeCode).ToList();
+        }
+
+        /// <summary>
+        /// The folder of the gateway service exe: the service ImagePath without its quotes.
+        /// </summary>
+        public static string GetOPGFolderPath()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(OPGServiceKey))
+            {
+                return Path.GetDirectoryName(key.GetValue("ImagePath").ToString().Trim('"'));
+            }
+        }
     }
 }

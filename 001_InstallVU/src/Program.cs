@@ -53,7 +53,7 @@ namespace InstallVU
                 updateClientSetupPath = Path.Combine(appPath, "GalbemexUpdateClientSetup.msi");
                 // GetFullPath collapses the "..", so the client lands in a sibling of the gateway
                 // folder; a gateway in C:\Apps\OPG gives C:\Apps\GalbemexUpdate.
-                downloadPath = Path.GetFullPath(Path.Combine(opgInstallPath, @"..\VismaUpdate"));                
+                downloadPath = Path.GetFullPath(Path.Combine(opgInstallPath, @"..\GalbemexUpdate"));                
 
                 var installCommand = $"msiexec.exe /i \"{updateClientSetupPath}\" INSTALLLOCATION=\"{downloadPath}\" /qn /l*v \"{Path.Combine(logPath, $"vuinst{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.log")}\"";
                 Console.WriteLine(ProcessUtil.ExecuteCommand(installCommand));
