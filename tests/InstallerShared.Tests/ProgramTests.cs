@@ -20,11 +20,15 @@ namespace InstallerShared.Tests
 
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "ProgramTests-" + Guid.NewGuid().ToString("N"));
         private readonly string[] m_newKeys = { FirstMissingKey(ServiceKey), FirstMissingKey(NdpKey) };
-        private readonly object m_oldRelease = Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + NdpKey, "Release", null);
+        private readonly object m_oldRelease;
 
         public ProgramTests()
         {
             Directory.CreateDirectory(m_dir);
+            using (var key = Registry.LocalMachine.OpenSubKey(NdpKey))
+            {
+                m_oldRelease = key?.GetValue("Release");
+            }
         }
 
         public void Dispose()
