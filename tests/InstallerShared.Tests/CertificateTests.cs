@@ -50,6 +50,10 @@ namespace InstallerShared.Tests
                 }
             }
             store.Close();
+            if (File.Exists(SslCertFile()))
+            {
+                File.WriteAllLines(SslCertFile(), File.ReadAllLines(SslCertFile()).Where(l => !m_certificates.Any(c => l.Contains(c.Thumbprint))));
+            }
             if (File.Exists(OpgidFile) && File.ReadAllText(OpgidFile) == m_opgid)
             {
                 File.Delete(OpgidFile);
