@@ -1,16 +1,41 @@
 using System;
-using Galbemex.Services.MGOPGCommon.Shared;
-using Galbemex.Services.OPGateway.Shared;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Galbemex.Services.OPGateway.Utils
 {
+    /// <summary>
+    /// Kept in OPG_INSTANCES as the instance folders joined by ';'.
+    /// </summary>
     public class OPGInstancesList
     {
-        public OPGInstancesList() { throw new NotImplementedException(); }
-        public OPGInstancesList(IEnumerable<OPGInstance> instances) { throw new NotImplementedException(); }
-        public IEnumerable<OPGInstance> ListOPGInstances { get { throw new NotImplementedException(); } }
-        public void DeserializeOPGInstanceList(string serialized) { throw new NotImplementedException(); }
-        public string SerializeOPGInstanceList() { throw new NotImplementedException(); }
+        private const char Separator = ';';
+        private List<OPGInstance> m_instances;
+
+        public OPGInstancesList()
+        {
+            m_instances = new List<OPGInstance>();
+        }
+
+        public OPGInstancesList(IEnumerable<OPGInstance> instances)
+        {
+            m_instances = instances.ToList();
+        }
+
+        public IEnumerable<OPGInstance> ListOPGInstances
+        {
+            get { return m_instances; }
+        }
+
+        public void DeserializeOPGInstanceList(string serialized)
+        {
+            m_instances = (serialized ?? string.Empty).Split(new[] { Separator }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(dir => new OPGInstance(dir)).ToList();
+        }
+
+        public string SerializeOPGInstanceList()
+        {
+            return string.Join(Separator.ToString(), m_instances.Select(instance => instance.InstanceDir));
+        }
     }
 }
