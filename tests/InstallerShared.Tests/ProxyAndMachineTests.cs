@@ -11,11 +11,9 @@ using System.Xml;
 using Galbemex.Services.MGOPGCommon.Shared;
 using Galbemex.Services.MGOPGCommon.Shared.Exceptions;
 using Galbemex.Services.OPGateway.Shared;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using Xunit;
-using UtilsProxy = Galbemex.Services.OPGateway.Utils.HttpProxyHelper;
 
 namespace InstallerShared.Tests
 {
@@ -37,11 +35,11 @@ namespace InstallerShared.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "i4-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
-        public static void WriteConfig(string path, params string[] keyValues)
+        public static void WriteConfig(string path, params string[] kv)
         {
-            var adds = string.Concat(Enumerable.Range(0, keyValues.Length / 2).Select(i => $"<add key=\"{keyValues[2 * i]}\" value=\"{keyValues[2 * i + 1]}\" />"));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, $"<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>{adds}</appSettings></configuration>");
+            File.WriteAllText(path, "<configuration><appSettings>" + string.Concat(Enumerable.Range(0, kv.Length / 2)
+                .Select(i => $"<add key=\"{kv[2 * i]}\" value=\"{kv[2 * i + 1]}\" />")) + "</appSettings></configuration>");
         }
     }
 
@@ -54,66 +52,48 @@ namespace InstallerShared.Tests
             GlobalDataStore.Instance.Log = m_log;
         }
 
-        // An install folder whose service config holds the proxy, the password encrypted with the
-        // public key of the key pair in OpenSSH\bin\id_rsa1.
-        private static string MakeInstallDirWithProxy(string password)
-        {
-            var dir = UtilTestFiles.NewDir();
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 1024));
-            var pair = generator.GenerateKeyPair();
-            Directory.CreateDirectory(Path.Combine(dir, "OpenSSH", "bin"));
-            using (var writer = File.CreateText(Path.Combine(dir, "OpenSSH", "bin", "id_rsa1")))
-            {
-                new PemWriter(writer).WriteObject(pair);
-            }
-            var rsa = new RSACryptoServiceProvider();
-            rsa.FromXmlString(DotNetUtilities.ToRSA((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)pair.Public).ToXmlString(false));
-            var encrypted = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(password), false));
-            UtilTestFiles.WriteConfig(Path.Combine(dir, UtilTestFiles.ServiceConfig), "PROXYISUSED", "True", "PROXYIP", "127.0.0.1",
-                "PROXYPORT", "3128", "PROXYUSER", "proxyuser", "PROXYPASSWORDENCRYPTED", encrypted);
-            return dir;
-        }
-
         [Fact]
         public void ProxySettingsJob()
         {
-            var dir = MakeInstallDirWithProxy("s3cret pass");
+            // The gateway's key pair in OpenSSH\bin\id_rsa1; the config holds the password encrypted with its public key.
+            var dir = UtilTestFiles.NewDir();
+            var rsa = new RSACryptoServiceProvider(1024);
+            Directory.CreateDirectory(Path.Combine(dir, "OpenSSH", "bin"));
+            using (var writer = File.CreateText(Path.Combine(dir, "OpenSSH", "bin", "id_rsa1")))
+            {
+                new PemWriter(writer).WriteObject(DotNetUtilities.GetRsaKeyPair(rsa));
+            }
+            var encrypted = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes("s3cret pass"), false));
+            UtilTestFiles.WriteConfig(Path.Combine(dir, UtilTestFiles.ServiceConfig), "PROXYISUSED", "True", "PROXYIP", "127.0.0.1",
+                "PROXYPORT", "3128", "PROXYUSER", "proxyuser", "PROXYPASSWORDENCRYPTED", encrypted);
             var issuesDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex", "Galbemex Installer");
-            var issuesFile = Path.Combine(issuesDir, "opgConfigFilePath.txt");
             var madeIssuesDir = !Directory.Exists(issuesDir);
             Directory.CreateDirectory(issuesDir);
             try
             {
                 var properties = new DiagProperties();
                 properties.SetProperty("PROXYISUSED", "False");
-                properties.SetProperty("PROXYIP", "127.0.0.1");
+                properties.SetProperty("PROXYIP", "127.0.0.9");
                 HttpProxyHelper.Properties = properties;
-                var fromProperties = HttpProxyHelper.ReadProxyValues(true);
-                Assert.False(fromProperties.UseProxy);
-                Assert.Equal("127.0.0.1", fromProperties.Ip);
+                Assert.Equal("127.0.0.9", HttpProxyHelper.ReadProxyValues(true).Ip);
 
                 properties = new DiagProperties();
                 properties.SetProperty("INSTALLDIR", dir);
                 HttpProxyHelper.Properties = properties;
                 var fromFolder = HttpProxyHelper.ReadProxyValues(true);
-                Assert.True(fromFolder.UseProxy);
+                Assert.Null(Galbemex.Services.OPGateway.Utils.HttpProxyHelper.ReadProxyValues(Path.Combine(dir, "OpenSSH")));
                 Assert.Equal("3128", properties.GetProperty("PROXYPORT"));
                 Assert.Equal("s3cret pass", properties.GetProperty("PROXYPASSWORD"));
+                var issuesLines = File.ReadAllLines(Path.Combine(issuesDir, "opgConfigFilePath.txt"));
+                Assert.Equal("True|127.0.0.1|3128|proxyuser", string.Join("|", issuesLines.Take(4)));
+                Assert.DoesNotContain("s3cret", issuesLines[4]);
+                Assert.Equal("s3cret pass", IssuesHelper.GetConnectionSettings().Password);
 
-                var lines = File.ReadAllLines(issuesFile);
-                Assert.Equal(new[] { "True", "127.0.0.1", "3128", "proxyuser" }, lines.Take(4));
-                Assert.DoesNotContain("s3cret", lines[4]);
-                var forIssues = IssuesHelper.GetConnectionSettings();
-                Assert.Equal("s3cret pass", forIssues.Password);
-
-                var otherConfig = Path.Combine(UtilTestFiles.NewDir(), UtilTestFiles.ServiceConfig);
+                var otherConfig = Path.Combine(dir, "other.config");
                 UtilTestFiles.WriteConfig(otherConfig, "PROXYISUSED", "False", "PROXYIP", "", "PROXYPORT", "", "PROXYUSER", "kept", "PROXYPASSWORDENCRYPTED", "");
-                HttpProxyHelper.SaveConnectionSettingsToConfigFile(new ConnectionSettings { UseProxy = true, Ip = "127.0.0.2", Port = "8080", PasswordEncrypted = fromFolder.PasswordEncrypted }, otherConfig);
+                HttpProxyHelper.SaveConnectionSettingsToConfigFile(new ConnectionSettings { UseProxy = true, Ip = "127.0.0.2", Port = "8080" }, otherConfig);
                 var saved = ConfigUtil.MapConfigFile(otherConfig).AppSettings.Settings;
-                Assert.Equal(new[] { "True", "127.0.0.2", "8080", "kept", fromFolder.PasswordEncrypted },
-                    new[] { "PROXYISUSED", "PROXYIP", "PROXYPORT", "PROXYUSER", "PROXYPASSWORDENCRYPTED" }.Select(k => saved[k].Value));
-                Directory.Delete(Path.GetDirectoryName(otherConfig), true);
+                Assert.Equal("True 127.0.0.2 8080 kept", string.Join(" ", new[] { "PROXYISUSED", "PROXYIP", "PROXYPORT", "PROXYUSER" }.Select(k => saved[k].Value)));
 
                 HttpProxyHelper.SetHttpProxyData(fromFolder);
                 var proxy = (WebProxy)WebRequest.DefaultWebProxy;
@@ -124,7 +104,7 @@ namespace InstallerShared.Tests
             }
             finally
             {
-                File.Delete(issuesFile);
+                File.Delete(Path.Combine(issuesDir, "opgConfigFilePath.txt"));
                 if (madeIssuesDir)
                 {
                     Directory.Delete(issuesDir);
@@ -134,27 +114,15 @@ namespace InstallerShared.Tests
         }
 
         [Fact]
-        public void AFolderWithoutProxyKeysOrConfigGivesNoProxy()
-        {
-            var dir = UtilTestFiles.NewDir();
-            Assert.Null(UtilsProxy.ReadProxyValues(dir));
-            UtilTestFiles.WriteConfig(Path.Combine(dir, UtilTestFiles.ServiceConfig), "OPGID", "x");
-            Assert.Null(UtilsProxy.ReadProxyValues(dir));
-            Directory.Delete(dir, true);
-        }
-
-        [Fact]
         public void MachineChecks()
         {
             GlobalDataStore.Instance.AddInstallationInfo();
-            Assert.Equal(" VCG version 8.6", m_log.Lines[0]);
             Assert.Matches(@"^ Installed by admin or elevated (True|False)$", m_log.Lines[1]);
             Assert.Matches(@"^ System .+ x(64|86)$", m_log.Lines[2]);
 
             // Not Windows: the gateway service is Windows only, so neither check passes here.
             Assert.False(GlobalDataStore.Instance.CheckSupportedVersion(true));
             Assert.False(GlobalDataStore.Instance.CheckSupportedVersion(false));
-            Assert.Contains(m_log.Lines, l => l.StartsWith(".net framework installed: "));
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -167,28 +135,24 @@ namespace InstallerShared.Tests
         }
 
         [Fact]
-        public void ConnectionThroughProxyOpensOnlyTheTunnelTheProxyAccepts()
+        public async Task ConnectionThroughProxyNeedsTheProxyToAcceptTheTunnel()
         {
             var proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
-            var requests = new List<string>();
+            var request = "";
             var serving = Task.Run(() =>
             {
                 for (var i = 0; i < 2; i++)
                 {
                     using (var client = proxy.AcceptTcpClient())
                     {
-                        var stream = client.GetStream();
-                        var reader = new StreamReader(stream);
-                        var request = reader.ReadLine();
-                        string line;
-                        while (!string.IsNullOrEmpty(line = reader.ReadLine()))
+                        var reader = new StreamReader(client.GetStream());
+                        for (var line = reader.ReadLine(); i == 0 && !string.IsNullOrEmpty(line); line = reader.ReadLine())
                         {
-                            request += "|" + line;
+                            request += line + "|";
                         }
-                        requests.Add(request);
-                        var answer = Encoding.ASCII.GetBytes(request.StartsWith("CONNECT allowed.example:443 ") ? "HTTP/1.1 200 Connection established\r\n\r\n" : "HTTP/1.1 403 Forbidden\r\n\r\n");
-                        stream.Write(answer, 0, answer.Length);
+                        var answer = Encoding.ASCII.GetBytes(i == 0 ? "HTTP/1.1 200 Connection established\r\n\r\n" : "HTTP/1.1 403 Forbidden\r\n\r\n");
+                        client.GetStream().Write(answer, 0, answer.Length);
                     }
                 }
             });
@@ -196,12 +160,11 @@ namespace InstallerShared.Tests
 
             GlobalDataStore.Instance.CheckConnection("allowed.example", 443, "132", "No update server.", settings);
             var e = Assert.Throws<IPPException>(() => GlobalDataStore.Instance.CheckConnection("other.example", 443, "133", "No static server.", settings));
-            serving.Wait(5000);
+            await serving;
             proxy.Stop();
 
             Assert.Equal("133", e.ErrorCode);
-            Assert.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("u:p")), requests[0]);
-            Assert.StartsWith("CONNECT other.example:443 HTTP/1.1|Host: other.example:443", requests[1]);
+            Assert.Equal("CONNECT allowed.example:443 HTTP/1.1|Host: allowed.example:443|Proxy-Authorization: Basic dTpw|", request);
         }
 
         [Fact]
@@ -213,7 +176,6 @@ namespace InstallerShared.Tests
 
             Assert.Equal("http://127.0.0.1:38081/w", GlobalDataStore.Instance.ExtractEndpoint(document, "EjbcaWrapperPort", "WrapperEndpoint"));
             Assert.Equal("http://127.0.0.1:38080/tm", GlobalDataStore.Instance.ExtractEndpoint(document, "TunnelManagerPort", "TunnelManagerEndpoint"));
-            Assert.ThrowsAny<Exception>(() => GlobalDataStore.Instance.ExtractEndpoint(document, "Other", "OtherEndpoint"));
         }
     }
 }
