@@ -67,7 +67,7 @@ namespace InstallerShared.Tests
             UtilTestFiles.WriteConfig(Path.Combine(dir, UtilTestFiles.ServiceConfig), "PROXYISUSED", "True", "PROXYIP", "127.0.0.1",
                 "PROXYPORT", "3128", "PROXYUSER", "proxyuser", "PROXYPASSWORDENCRYPTED", encrypted);
             var issuesDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex", "Galbemex Installer");
-            var madeIssuesDir = !Directory.Exists(issuesDir);
+            var madeDirs = new[] { issuesDir, Path.GetDirectoryName(issuesDir) }.Where(d => !Directory.Exists(d)).ToList();
             Directory.CreateDirectory(issuesDir);
             try
             {
@@ -105,10 +105,7 @@ namespace InstallerShared.Tests
             finally
             {
                 File.Delete(Path.Combine(issuesDir, "opgConfigFilePath.txt"));
-                if (madeIssuesDir)
-                {
-                    Directory.Delete(issuesDir);
-                }
+                madeDirs.ForEach(Directory.Delete);
                 Directory.Delete(dir, true);
             }
         }

@@ -48,7 +48,7 @@ namespace Galbemex.Services.OPGateway.Utils
                 }
                 catch (Exception e)
                 {
-                    m_logger?.Log(LogLevel.Error, string.Format("Could not connect to {0}:{1}{2}", m_hostname, m_port, useProxy ? " through proxy " + m_connectionSettings.Ip + ":" + m_connectionSettings.Port : string.Empty), e);
+                    m_logger?.Log(LogLevel.Error, string.Format("Could not connect to {0}:{1}{2}", m_hostname, m_port, useProxy ? " through proxy " + m_connectionSettings.Ip + ":" + m_connectionSettings.Port : string.Empty), e.GetBaseException());
                 }
                 return false;
             }
