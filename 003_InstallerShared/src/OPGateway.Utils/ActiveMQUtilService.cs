@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Xml;
 using Galbemex.Services.MGOPGCommon.Shared;
+using Galbemex.Services.OPGateway.Shared;
 
 namespace Galbemex.Services.OPGateway.Utils
 {
@@ -137,9 +138,8 @@ namespace Galbemex.Services.OPGateway.Utils
 
         private void RunSc(string arguments)
         {
-            string output;
-            var exitCode = ServiceCommand.Run("sc", arguments, out output);
-            m_logger?.Log(string.Format("sc {0}: {1} {2}", arguments, exitCode, output.Trim()));
+            var exitCode = ProcessUtil.RunProcessCommandWaitForExit("sc", arguments);
+            m_logger?.Log(string.Format("sc {0}: {1}", arguments, exitCode));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Galbemex.Services.MGOPGCommon.Shared;
+using Galbemex.Services.OPGateway.Shared;
 
 namespace Galbemex.Services.OPGateway.Utils
 {
@@ -18,12 +19,11 @@ namespace Galbemex.Services.OPGateway.Utils
 
         public void ActivateMSMQ()
         {
-            string output;
-            var exitCode = ServiceCommand.Run("dism", "/Online /Enable-Feature /FeatureName:MSMQ-Server /All /NoRestart", out output);
-            m_logger?.Log("dism MSMQ-Server: " + exitCode + " " + output.Trim());
+            var exitCode = ProcessUtil.RunProcessCommandWaitForExit("dism", "/Online /Enable-Feature /FeatureName:MSMQ-Server /All /NoRestart");
+            m_logger?.Log("dism enable MSMQ-Server: " + exitCode);
             if (exitCode != 0 && exitCode != 3010)
             {
-                throw new InvalidOperationException("dism could not enable the MSMQ feature: " + output);
+                throw new InvalidOperationException("dism could not enable the MSMQ feature, exit code " + exitCode);
             }
         }
 
@@ -42,8 +42,7 @@ namespace Galbemex.Services.OPGateway.Utils
 
         public void StartMSMQService()
         {
-            string output;
-            var exitCode = ServiceCommand.Run("sc", "start " + MSMQ_SERVICE, out output);
+            var exitCode = ProcessUtil.RunProcessCommandWaitForExit("sc", "start " + MSMQ_SERVICE);
             m_logger?.Log("sc start MSMQ: " + exitCode);
         }
     }
