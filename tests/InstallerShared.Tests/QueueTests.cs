@@ -30,7 +30,12 @@ namespace InstallerShared.Tests
 
         internal static string Sc(string args)
         {
-            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sc", args) { UseShellExecute = false, RedirectStandardOutput = true });
+            return Run("sc", args);
+        }
+
+        internal static string Run(string file, string args)
+        {
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
             var output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return output;
@@ -45,25 +50,19 @@ namespace InstallerShared.Tests
             return port;
         }
 
-        /// <summary>Writes PreRequisitesInstaller with a small ActiveMQ zip (broker on the given port) and a JRE zip.</summary>
-        internal static string MakePrerequisites(string dir, int port)
-        {
-            var conf = Directory.CreateDirectory(Path.Combine(dir, "amqsrc", "apache-activemq-5.19.7", "conf")).FullName;
-            File.WriteAllText(Path.Combine(conf, "activemq.xml"), "<beans xmlns=\"http://www.springframework.org/schema/beans\"><broker xmlns=\"http://activemq.apache.org/schema/core\"><transportConnectors>"
-                + "<transportConnector name=\"openwire\" uri=\"tcp://127.0.0.1:" + port + "?maximumConnections=1000\"/></transportConnectors></broker></beans>");
-            File.WriteAllText(Path.Combine(conf, "jetty-realm.properties"), "# user: password, role\nadmin: admin, admin\nuser: user, user\n");
-            var preReq = Directory.CreateDirectory(Path.Combine(dir, "wix", "PreRequisitesInstaller")).FullName;
-            ZipFile.CreateFromDirectory(Path.Combine(dir, "amqsrc"), Path.Combine(preReq, "apache-activemq-5.19.7-bin.zip"));
-            File.WriteAllText(Path.Combine(preReq, new ActiveMQUtilService().OpenjreZip64), "jre");
-            return Path.Combine(dir, "wix");
-        }
-
         [Fact]
         public void ActiveMQDeploysReportsPortAndStateAndUninstalls()
         {
             var port = FreePort();
+            var conf = Directory.CreateDirectory(Path.Combine(m_dir, "amqsrc", "apache-activemq-5.19.7", "conf")).FullName;
+            File.WriteAllText(Path.Combine(conf, "activemq.xml"), "<beans xmlns=\"http://www.springframework.org/schema/beans\"><broker xmlns=\"http://activemq.apache.org/schema/core\"><transportConnectors>"
+                + "<transportConnector name=\"openwire\" uri=\"tcp://127.0.0.1:" + port + "?maximumConnections=1000\"/></transportConnectors></broker></beans>");
+            File.WriteAllText(Path.Combine(conf, "jetty-realm.properties"), "# user: password, role\nadmin: admin, admin\nuser: user, user\n");
+            var preReq = Directory.CreateDirectory(Path.Combine(m_dir, "wix", "PreRequisitesInstaller")).FullName;
+            ZipFile.CreateFromDirectory(Path.Combine(m_dir, "amqsrc"), Path.Combine(preReq, "apache-activemq-5.19.7-bin.zip"));
+            File.WriteAllText(Path.Combine(preReq, new ActiveMQUtilService().OpenjreZip64), "jre");
             var install = Directory.CreateDirectory(Path.Combine(m_dir, "install")).FullName;
-            var nid = new NewInstallData { Properties = new DiagProperties(), WixFolder = MakePrerequisites(m_dir, port), InstallDir = install };
+            var nid = new NewInstallData { Properties = new DiagProperties(), WixFolder = Path.Combine(m_dir, "wix"), InstallDir = install };
             nid.Properties.SetProperty("INSTALLDIR", install);
             nid.Properties.SetProperty("OPGID", "opg-42");
 
@@ -91,25 +90,27 @@ namespace InstallerShared.Tests
         }
 
         [Fact]
-        public void MsmqStatesAreActivatedStartedOrFlagged()
+        public void ServiceStatesAreActivatedStartedOrFlagged()
         {
             var gds = GlobalDataStore.Instance;
             var ud = new UninstallData { Properties = new DiagProperties() };
             gds.UninstallDataProp = ud;
 
-            Assert.Equal("NotInstalled", gds.CheckMSMQ());
             ud.CheckMSMQAndrTryStart();
-            Assert.Equal("1", ud.Properties.GetProperty("MSMQNOTOK"));
+            ud.CheckAMQAndrTryStart();
+            Assert.Equal(new[] { "1", "0" }, new[] { ud.Properties.GetProperty("MSMQNOTOK"), ud.Properties.GetProperty("AMQNOTOK") });
+            Assert.Equal(new[] { "NotInstalled", "NotInstalled" }, new[] { gds.CheckMSMQ(), gds.CheckAMQ() });
 
             gds.ActivateMSMQ();
             Assert.Equal("Started", gds.CheckMSMQ());
-            Assert.Contains("MSMQ-Server", File.ReadAllText(Path.Combine(m_dir, "stubs", "features.txt")));
-
+            Assert.Equal("MSMQ-Server\n", File.ReadAllText(Path.Combine(m_dir, "stubs", "features.txt")));
             Sc("stop MSMQ");
-            Assert.Equal("Stopped", gds.CheckMSMQ());
+            Sc("create ActiveMQ binPath= wrapper.exe");
+            Assert.Equal(new[] { "Stopped", "Stopped" }, new[] { gds.CheckMSMQ(), gds.CheckAMQ() });
             ud.CheckMSMQAndrTryStart();
-            Assert.Equal("0", ud.Properties.GetProperty("MSMQNOTOK"));
-            Assert.Equal("Started", gds.CheckMSMQ());
+            ud.CheckAMQAndrTryStart();
+            Assert.Equal(new[] { "0", "1" }, new[] { ud.Properties.GetProperty("MSMQNOTOK"), ud.Properties.GetProperty("AMQNOTOK") });
+            Assert.Equal(new[] { "Started", "Started" }, new[] { gds.CheckMSMQ(), gds.CheckAMQ() });
 
             var path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", m_dir);
@@ -117,30 +118,12 @@ namespace InstallerShared.Tests
             {
                 Assert.Equal("Unknown", gds.CheckMSMQ());
                 ud.CheckMSMQAndrTryStart();
-                Assert.Equal("0", ud.Properties.GetProperty("MSMQNOTOK"));
-                Assert.Equal("", ud.Properties.GetProperty("UNINSTALLERROR"));
+                Assert.Equal(new[] { "0", "" }, new[] { ud.Properties.GetProperty("MSMQNOTOK"), ud.Properties.GetProperty("UNINSTALLERROR") });
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
             }
-        }
-
-        [Fact]
-        public void ActiveMQStatesAreStartedOrFlagged()
-        {
-            var gds = GlobalDataStore.Instance;
-            var ud = new UninstallData { Properties = new DiagProperties() };
-
-            ud.CheckAMQAndrTryStart();
-            Assert.Equal("0", ud.Properties.GetProperty("AMQNOTOK"));
-            Assert.Equal("NotInstalled", gds.CheckAMQ());
-
-            Sc("create ActiveMQ binPath= wrapper.exe start= auto");
-            Assert.Equal("Stopped", gds.CheckAMQ());
-            ud.CheckAMQAndrTryStart();
-            Assert.Equal("1", ud.Properties.GetProperty("AMQNOTOK"));
-            Assert.Equal("Started", gds.CheckAMQ());
         }
     }
 }
