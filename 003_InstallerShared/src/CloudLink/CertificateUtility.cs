@@ -1,26 +1,245 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel;
 using Galbemex.Services.MGOPGCommon.Shared;
+using Galbemex.Services.MGOPGCommon.Shared.Exceptions;
 using Galbemex.Services.OPGateway.Shared;
 using Galbemex.Services.OPGateway.Utils;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
 
 namespace Galbemex.Services.CloudLink.Library.Installer
 {
+    /// <summary>
+    /// Certificate Manager client: a session started with CertificateReq, the customers, and the
+    /// gateway's client and server certificates. A fault carrying an IPPException is thrown as that
+    /// IPPException (4002 also drops the session, so the next call starts a new one); other WCF
+    /// exceptions pass through.
+    /// </summary>
     public class CertificateUtility
     {
-        public CertificateUtility(ProxyClientContext proxyClientContext) { throw new NotImplementedException(); }
+        private const string OPG_VERSION = "8.6";
+        private readonly ProxyClientContext m_proxyClientContext;
+        private ChannelFactory<ICertificateManagerService> m_factory;
+        private string m_sessionId;
+
+        public CertificateUtility(ProxyClientContext proxyClientContext)
+        {
+            m_proxyClientContext = proxyClientContext;
+        }
+
         public ILibLogger Logger { get; set; }
         public CertificateRequest CertificateReq { get; set; }
-        public ODPCustomer[] GetCustomersList() { throw new NotImplementedException(); }
-        public void CheckOpgVersion() { throw new NotImplementedException(); }
-        public List<string> GetRootCertificates() { throw new NotImplementedException(); }
-        public void AddGalbemexRootCertificateInTrustedStore(X509Certificate2 rootCertificate) { throw new NotImplementedException(); }
-        public OpgCredentials GetCertificate(long customerId, string opgid, string certPath, string certPass) { throw new NotImplementedException(); }
-        public OpgCredentials GetCertificate(long customerId, OpgKeys opgKeys) { throw new NotImplementedException(); }
-        public X509Certificate2 GetServerCertificate(OpgCredentials credentials, string pfxPath, string pfxPass) { throw new NotImplementedException(); }
-        public OpgKeys GetOPGCertKeyPair(string opgid, string certPath, string certPass) { throw new NotImplementedException(); }
-        public void CloseSession() { throw new NotImplementedException(); }
-        public void CloseChannel() { throw new NotImplementedException(); }
+
+        public ODPCustomer[] GetCustomersList()
+        {
+            ODPCustomer[] customers = Call(cm => cm.GetCustomers(Session(cm))) ?? new ODPCustomer[0];
+            Logger?.Log(" Got " + customers.Length + " customers");
+            return customers;
+        }
+
+        public void CheckOpgVersion()
+        {
+            Call(cm =>
+            {
+                cm.CheckOpgVersion(OPG_VERSION);
+                return 0;
+            });
+        }
+
+        public List<string> GetRootCertificates()
+        {
+            return new List<string>(Call(cm => cm.GetRootCertificates()));
+        }
+
+        public void AddGalbemexRootCertificateInTrustedStore(X509Certificate2 rootCertificate)
+        {
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            try
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(rootCertificate);
+                Logger?.Log(" Added root certificate " + rootCertificate.Subject);
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
+        /// <summary>
+        /// A certificate for the gateway opgid (a new one if empty), with the key of the given pfx or a new key.
+        /// </summary>
+        public OpgCredentials GetCertificate(long customerId, string opgid, string certPath, string certPass)
+        {
+            return GetCertificate(customerId, GetOPGCertKeyPair(opgid, certPath, certPass));
+        }
+
+        public OpgCredentials GetCertificate(long customerId, OpgKeys opgKeys)
+        {
+            byte[] certificate = Call(cm => cm.IssueClientCertificate(Session(cm), customerId, opgKeys.OPGID, opgKeys.OPGDotNetKeyPair.PublicKey));
+            Logger?.Log(" Got client certificate for " + opgKeys.OPGID);
+            string keyFile = Path.GetTempFileName();
+            try
+            {
+                opgKeys.SaveSSHPrivateKey(keyFile);
+                return new OpgCredentials(opgKeys.OPGID, new X509Certificate2(certificate), keyFile);
+            }
+            finally
+            {
+                File.Delete(keyFile);
+            }
+        }
+
+        /// <summary>
+        /// The given server pfx, or one for the gateway's machine name issued by Certificate Manager.
+        /// </summary>
+        public X509Certificate2 GetServerCertificate(OpgCredentials credentials, string pfxPath, string pfxPass)
+        {
+            const X509KeyStorageFlags flags = X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable;
+            if (!string.IsNullOrEmpty(pfxPath))
+            {
+                return new X509Certificate2(pfxPath, pfxPass, flags);
+            }
+            AsymmetricCipherKeyPair keyPair = NewRsaKeyPair();
+            RsaKeyParameters publicKey = (RsaKeyParameters)keyPair.Public;
+            string publicKeyXml = "<RSAKeyValue><Modulus>" + Convert.ToBase64String(publicKey.Modulus.ToByteArrayUnsigned()) + "</Modulus><Exponent>" +
+                Convert.ToBase64String(publicKey.Exponent.ToByteArrayUnsigned()) + "</Exponent></RSAKeyValue>";
+            byte[] certificate = Call(cm => cm.IssueServerCertificate(credentials.Base64PublicCertificate, credentials.OPGCertKeyPair.OPGMachineFullName, publicKeyXml));
+
+            Pkcs12Store pfx = new Pkcs12StoreBuilder().Build();
+            pfx.SetKeyEntry("server", new AsymmetricKeyEntry(keyPair.Private),
+                new[] { new X509CertificateEntry(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate)) });
+            string password = Guid.NewGuid().ToString();
+            using (MemoryStream stream = new MemoryStream())
+            {
+                pfx.Save(stream, password.ToCharArray(), new SecureRandom());
+                return new X509Certificate2(stream.ToArray(), password, flags);
+            }
+        }
+
+        /// <summary>
+        /// The gateway's keys: the key of the given pfx or a new one; the OPGID given, or a new one.
+        /// </summary>
+        public OpgKeys GetOPGCertKeyPair(string opgid, string certPath, string certPass)
+        {
+            AsymmetricKeyParameter privateKey;
+            if (!string.IsNullOrEmpty(certPath))
+            {
+                using (FileStream stream = File.OpenRead(certPath))
+                {
+                    Pkcs12Store pfx = new Pkcs12Store(stream, (certPass ?? string.Empty).ToCharArray());
+                    privateKey = pfx.GetKey(pfx.Aliases.Cast<string>().First(pfx.IsKeyEntry)).Key;
+                }
+            }
+            else
+            {
+                privateKey = NewRsaKeyPair().Private;
+            }
+            string keyFile = Path.GetTempFileName();
+            try
+            {
+                using (StreamWriter writer = new StreamWriter(keyFile))
+                {
+                    new PemWriter(writer).WriteObject(privateKey);
+                }
+                return new OpgKeys(string.IsNullOrEmpty(opgid) ? Guid.NewGuid().ToString() : opgid, keyFile);
+            }
+            finally
+            {
+                File.Delete(keyFile);
+            }
+        }
+
+        public void CloseSession()
+        {
+            if (m_sessionId == null)
+            {
+                return;
+            }
+            try
+            {
+                Call(cm =>
+                {
+                    cm.EndSession(m_sessionId);
+                    return 0;
+                });
+            }
+            finally
+            {
+                m_sessionId = null;
+            }
+        }
+
+        public void CloseChannel()
+        {
+            m_factory?.Abort();
+            m_factory = null;
+        }
+
+        internal static bool IsIPPFault(FaultException e)
+        {
+            try
+            {
+                IPPException.LoadFromXml(e.Message);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static AsymmetricCipherKeyPair NewRsaKeyPair()
+        {
+            RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            return generator.GenerateKeyPair();
+        }
+
+        private string Session(ICertificateManagerService cm)
+        {
+            if (m_sessionId == null)
+            {
+                m_sessionId = cm.StartSession(CertificateReq.Email, CertificateReq.Password, CertificateReq.LicenseKey);
+                Logger?.Log(" Started Certificate Manager session for " + CertificateReq.Email);
+            }
+            return m_sessionId;
+        }
+
+        private T Call<T>(Func<ICertificateManagerService, T> call)
+        {
+            if (m_factory == null)
+            {
+                m_factory = m_proxyClientContext.CreateChannelFactory<ICertificateManagerService>();
+            }
+            ICertificateManagerService channel = m_factory.CreateChannel();
+            try
+            {
+                T result = call(channel);
+                ((IClientChannel)channel).Close();
+                return result;
+            }
+            catch (FaultException e) when (IsIPPFault(e))
+            {
+                IPPException exception = IPPException.LoadFromXml(e.Message);
+                if (exception.GetInitialCode() == "4002")
+                {
+                    m_sessionId = null;
+                }
+                throw exception;
+            }
+            finally
+            {
+                ((IClientChannel)channel).Abort();
+            }
+        }
     }
 }
