@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel;
+using System.Xml;
+using Galbemex.Services.CloudLink.Library.Installer;
+using Galbemex.Services.MGOPGCommon.Shared;
+using Galbemex.Services.MGOPGCommon.Shared.Exceptions;
+using Galbemex.Services.OPGateway.Shared;
+using InstallerShared;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
+using Xunit;
+
+namespace InstallerShared.Tests
+{
+    /// <summary>Starts the cloud services stand-in (stubs/CloudServices) unless it already listens.</summary>
+    public sealed class CloudServicesFixture : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public readonly string StateDir = Path.Combine(Environment.GetEnvironmentVariable("OPG_STUB_DIR") ?? "/tmp/opg-stubs", "cloud");
+        private readonly Process m_process;
+
+        public CloudServicesFixture()
+        {
+            if (Listening(38081))
+            {
+                return;
+            }
+            m_process = Process.Start(new ProcessStartInfo("mono", Path.Combine(Root, "stubs/CloudServices/bin/Debug/CloudServices.exe")) { UseShellExecute = false });
+            for (int i = 0; i < 120 && !(Listening(38081) && Listening(38082)); i++)
+            {
+                System.Threading.Thread.Sleep(250);
+            }
+        }
+
+        public void Dispose()
+        {
+            m_process?.Kill();
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                {
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Installer.slnx")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            }
+            return dir;
+        }
+    }
+
+    public class ServiceClientTests : IClassFixture<CloudServicesFixture>, IDisposable
+    {
+        private const string ServiceConfig = "Galbemex.Services.OPGateway.OPGatewayService.exe.Config";
+        private readonly CloudServicesFixture m_services;
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "svc6-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_opgid = "test-" + Guid.NewGuid().ToString("N");
+        private readonly ListLogger m_log = new ListLogger();
+
+        public ServiceClientTests(CloudServicesFixture services)
+        {
+            m_services = services;
+            GlobalDataStore.Instance.Log = m_log;
+            CopyFolder(Path.Combine(CloudServicesFixture.Root, "examples/ConfigureExample/instance"), m_dir);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPGInstaller.config"), Path.Combine(m_dir, "OPGInstaller.config"));
+            string config = Path.Combine(m_dir, ServiceConfig);
+            File.WriteAllText(config, File.ReadAllText(config).Replace("example-gateway-1", m_opgid));
+            RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
+            generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 2048));
+            using (StreamWriter writer = new StreamWriter(Path.Combine(m_dir, "OpenSSH/bin/id_rsa1")))
+            {
+                new PemWriter(writer).WriteObject(generator.GenerateKeyPair().Private);
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+            File.Delete(Path.Combine(m_services.StateDir, "tunnels", m_opgid));
+            X509Certificate2 ca = new X509Certificate2(File.ReadAllBytes(Path.Combine(m_services.StateDir, "ca.crt")));
+            foreach (StoreName name in new[] { StoreName.My, StoreName.Root })
+            {
+                X509Store store = new X509Store(name, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                foreach (X509Certificate2 cert in store.Certificates.Cast<X509Certificate2>().Where(c => c.Issuer == ca.Subject).ToList())
+                {
+                    store.Remove(cert);
+                }
+                store.Close();
+            }
+            string installerData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex/Galbemex Installer");
+            File.Delete(Path.Combine(installerData, "opgid-"));
+            File.Delete(Path.Combine(installerData, "sshport.txt"));
+        }
+
+        [Fact]
+        public void GetCustomers_ListsThemForARightSignInAnd5006ForAWrongPassword()
+        {
+            ConfigureVcg configure = new ConfigureVcg { Logger = m_log };
+
+            List<ODPCustomer> customers = configure.GetCustomers(new VCGGetCustomersRequest { UserName = "many@example.com", Password = "Secret2", LicenseKey = "LIC-MANY" }, m_dir);
+            IPPException e = Assert.Throws<IPPException>(() => configure.GetCustomers(new VCGGetCustomersRequest { UserName = "many@example.com", Password = "wrong", LicenseKey = "LIC-MANY" }, m_dir));
+
+            Assert.Equal(new long[] { 2001, 2002, 2003 }, customers.Select(c => c.Id));
+            Assert.Equal("5006", e.ErrorCode);
+            Assert.Contains(m_log.Lines, l => l.Contains("Could not authenticate"));
+        }
+
+        [Fact]
+        public void Configure_WritesRemotePortAndServerIntoTheServiceConfig()
+        {
+            new ConfigureVcg { Logger = m_log }.Configure(new VCGConfigurationRequest { UserName = "one@example.com", Password = "Secret1", LicenseKey = "LIC-ONE" }, m_dir);
+
+            string tunnel = File.ReadAllText(Path.Combine(m_services.StateDir, "tunnels", m_opgid)).Split(' ')[0];
+            Assert.Equal(tunnel, Setting("remote_port"));
+            Assert.Equal(m_opgid + "@127.0.0.1", Setting("server"));
+            Assert.Equal("0", Setting("HasOPQueuesRegistered"));
+        }
+
+        [Fact]
+        public void Configure_AFailingStepRemovesTheTunnelAndTheCertificate()
+        {
+            string config = Path.Combine(m_dir, ServiceConfig);
+            File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"server\"", "key=\"server_missing\""));
+
+            IPPException e = Assert.Throws<IPPException>(() => new ConfigureVcg { Logger = m_log }.Configure(
+                new VCGConfigurationRequest { UserName = "many@example.com", Password = "Secret2", LicenseKey = "LIC-MANY", ODPCustomerID = 2003 }, m_dir));
+
+            Assert.Equal("114", e.ErrorCode);
+            Assert.Contains(m_log.Lines, l => l.Contains("Removed Tunnel data"));
+            Assert.False(File.Exists(Path.Combine(m_services.StateDir, "tunnels", m_opgid)));
+            Assert.False(StoreHas(m_opgid));
+        }
+
+        [Fact]
+        public void FreshInstall_SignsInPicksACustomerGetsTheCertificateAndTheTunnel()
+        {
+            string install = Path.Combine(m_dir, "install/");
+            NewInstallData data = NewInstall("many@example.com", "Secret2", "LIC-MANY");
+            data.InstallDir = install;
+            data.GivenOPGID = m_opgid;
+
+            data.CallWrapper();
+            Assert.Equal("123", Assert.Throws<IPPException>(() => data.SetCustomerId(null)).ErrorCode);
+            data.SetCustomerId("2002");
+            data.GetCertificateCreateTunnel();
+
+            string opgid = data.Properties.GetProperty("OPGID");
+            Assert.Equal(m_opgid, opgid);
+            Assert.Equal("2002", data.CustomerId);
+            Assert.True(StoreHas(opgid));
+            Assert.Equal(File.ReadAllText(Path.Combine(m_services.StateDir, "tunnels", opgid)).Split(' ')[0], data.Properties.GetProperty("REMOTEPORT"));
+            Assert.Equal(opgid + "@127.0.0.1", data.Properties.GetProperty("REMOTEHOST"));
+            Assert.Equal("38022", data.Properties.GetProperty("SSHPORT"));
+            Assert.StartsWith("[127.0.0.1]:38022 ssh-rsa ", File.ReadAllText(Path.Combine(install, "OpenSSH/bin/ssh_known_hosts")));
+            Assert.True(File.Exists(Path.Combine(install, "OpenSSH/bin/id_rsa1")));
+        }
+
+        [Fact]
+        public void NoCredentialsSetup_MakesTheGatewayKeysAndSetsTheProperties()
+        {
+            NewInstallData data = NewInstall(string.Empty, string.Empty, string.Empty);
+            data.InstallDir = Path.Combine(m_dir, "install/");
+            data.GivenOPGID = m_opgid;
+
+            data.NoCredentialsSetup();
+
+            Assert.Equal(m_opgid, data.Properties.GetProperty("OPGID"));
+            Assert.True(File.Exists(Path.Combine(data.InstallDir, "OpenSSH/bin/id_rsa1")));
+            Assert.Equal(m_opgid, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex/Galbemex Installer/opgid-")));
+            Assert.Equal("127.0.0.1:38022", data.Properties.GetProperty("SSH_CLUSTER_ADDRESSES"));
+            Assert.Equal("http://127.0.0.1:38082/TunnelManager", data.Properties.GetProperty("TUNNEL_MANAGER_ENDPOINT"));
+        }
+
+        [Fact]
+        public void ExpiredSession_IsStartedAgainOnceWithOneCustomerPicked()
+        {
+            NewInstallData data = NewInstall("one@example.com", "Secret1", "LIC-ONE");
+            data.CallWrapper();
+            foreach (string session in Directory.GetFiles(Path.Combine(m_services.StateDir, "sessions")))
+            {
+                File.SetLastWriteTimeUtc(session, DateTime.UtcNow.AddDays(-1));
+            }
+
+            data.GetCustomersWrapper();
+            data.SetCustomerId(null);
+
+            Assert.Equal("1001", data.CustomerId);
+            Assert.Equal("122", Assert.Throws<IPPException>(() => data.SetCustomerId("2001")).ErrorCode);
+            Assert.Contains(m_log.Lines, l => l.Contains("Called StartSession"));
+        }
+
+        [Fact]
+        public void UnreachableServices_TunnelManagerIs117AndCertificateManagerFaultsPassThrough()
+        {
+            UninstallData uninstall = new UninstallData { Properties = new DiagProperties() };
+            uninstall.TunnelManagerProxy = new TunnelManagerUtility(new ProxyClientContext(new Uri("http://127.0.0.1:38099/TunnelManager")));
+            NewInstallData data = NewInstall("one@example.com", "Secret1", "LIC-ONE");
+            data.Properties.SetProperty("WRAPPER_ENDPOINT", "http://127.0.0.1:38099/CertificateManager");
+            data.CreateWrapperProxy();
+
+            Assert.Equal("117", Assert.Throws<IPPException>(() => uninstall.PingTM()).ErrorCode);
+            Assert.ThrowsAny<CommunicationException>(() => data.GetCustomersWrapper());
+        }
+
+        private NewInstallData NewInstall(string email, string password, string licenceKey)
+        {
+            NewInstallData data = new NewInstallData
+            {
+                Properties = new DiagProperties(),
+                ReportProgressWorker = new ReportProgressInstall(),
+                WixFolder = m_dir,
+                OPGInstallerConfig = Path.Combine(m_dir, "OPGInstaller.config"),
+                UserEmail = email,
+                UserPassword = password,
+                LicenseKey = licenceKey
+            };
+            data.SetConnectionSettingsAndInstallUris(false);
+            return data;
+        }
+
+        private string Setting(string key)
+        {
+            XmlDocument config = new XmlDocument();
+            config.Load(Path.Combine(m_dir, ServiceConfig));
+            return config.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']/@value").Value;
+        }
+
+        private static bool StoreHas(string opgid)
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            bool found = store.Certificates.Find(X509FindType.FindBySubjectName, opgid, false).Count > 0;
+            store.Close();
+            return found;
+        }
+
+        private static void CopyFolder(string source, string dest)
+        {
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(dest, file.Substring(source.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+
+        private class ListLogger : ILibLogger
+        {
+            public readonly List<string> Lines = new List<string>();
+            public void Log(string message) => Lines.Add(message);
+            public void Log(LogLevel level, string message) => Lines.Add(message);
+            public void Log(string message, Exception exception) => Lines.Add(message + " " + exception);
+            public void Log(LogLevel level, string message, Exception exception) => Lines.Add(message + " " + exception);
+        }
+    }
+}
