@@ -84,6 +84,7 @@ namespace InstallerShared.Tests
             GlobalDataStore.Instance.Log = m_log;
             CopyFolder(Path.Combine(CloudServicesFixture.Root, "examples/ConfigureExample/instance"), m_dir);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPGInstaller.config"), Path.Combine(m_dir, "OPGInstaller.config"));
+            CopyFolder(Path.Combine(m_dir, "OpenSSH"), Path.Combine(m_dir, "PreRequisitesInstaller/OpenSSH"));
             string config = Path.Combine(m_dir, ServiceConfig);
             File.WriteAllText(config, File.ReadAllText(config).Replace("example-gateway-1", m_opgid));
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();

@@ -221,10 +221,12 @@ namespace Galbemex.Services.CloudLink.Library.Installer
                 m_factory = m_proxyClientContext.CreateChannelFactory<ICertificateManagerService>();
             }
             ICertificateManagerService channel = m_factory.CreateChannel();
+            bool done = false;
             try
             {
                 T result = call(channel);
                 ((IClientChannel)channel).Close();
+                done = true;
                 return result;
             }
             catch (FaultException e) when (IsIPPFault(e))
@@ -238,7 +240,10 @@ namespace Galbemex.Services.CloudLink.Library.Installer
             }
             finally
             {
-                ((IClientChannel)channel).Abort();
+                if (!done)
+                {
+                    CloseChannel();
+                }
             }
         }
     }
