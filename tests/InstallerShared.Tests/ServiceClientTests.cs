@@ -206,6 +206,7 @@ namespace InstallerShared.Tests
 
             data.GetCustomersWrapper();
             data.SetCustomerId(null);
+            data.EndSessionWrapper();
 
             Assert.Equal("1001", data.CustomerId);
             Assert.Equal("122", Assert.Throws<IPPException>(() => data.SetCustomerId("2001")).ErrorCode);
