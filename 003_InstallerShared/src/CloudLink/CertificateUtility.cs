@@ -11,7 +11,6 @@ using Galbemex.Services.OPGateway.Utils;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 
@@ -86,16 +85,7 @@ namespace Galbemex.Services.CloudLink.Library.Installer
         {
             byte[] certificate = Call(cm => cm.IssueClientCertificate(Session(cm), customerId, opgKeys.OPGID, opgKeys.OPGDotNetKeyPair.PublicKey));
             Logger?.Log(" Got client certificate for " + opgKeys.OPGID);
-            string keyFile = Path.GetTempFileName();
-            try
-            {
-                opgKeys.SaveSSHPrivateKey(keyFile);
-                return new OpgCredentials(opgKeys.OPGID, new X509Certificate2(certificate), keyFile);
-            }
-            finally
-            {
-                File.Delete(keyFile);
-            }
+            return new OpgCredentials(new X509Certificate2(certificate), opgKeys);
         }
 
         /// <summary>
@@ -130,32 +120,21 @@ namespace Galbemex.Services.CloudLink.Library.Installer
         /// </summary>
         public OpgKeys GetOPGCertKeyPair(string opgid, string certPath, string certPass)
         {
-            AsymmetricKeyParameter privateKey;
+            AsymmetricCipherKeyPair keyPair;
             if (!string.IsNullOrEmpty(certPath))
             {
                 using (FileStream stream = File.OpenRead(certPath))
                 {
                     Pkcs12Store pfx = new Pkcs12Store(stream, (certPass ?? string.Empty).ToCharArray());
-                    privateKey = pfx.GetKey(pfx.Aliases.Cast<string>().First(pfx.IsKeyEntry)).Key;
+                    string alias = pfx.Aliases.Cast<string>().First(pfx.IsKeyEntry);
+                    keyPair = new AsymmetricCipherKeyPair(pfx.GetCertificate(alias).Certificate.GetPublicKey(), pfx.GetKey(alias).Key);
                 }
             }
             else
             {
-                privateKey = NewRsaKeyPair().Private;
+                keyPair = NewRsaKeyPair();
             }
-            string keyFile = Path.GetTempFileName();
-            try
-            {
-                using (StreamWriter writer = new StreamWriter(keyFile))
-                {
-                    new PemWriter(writer).WriteObject(privateKey);
-                }
-                return new OpgKeys(string.IsNullOrEmpty(opgid) ? Guid.NewGuid().ToString() : opgid, keyFile);
-            }
-            finally
-            {
-                File.Delete(keyFile);
-            }
+            return new OpgKeys(string.IsNullOrEmpty(opgid) ? Guid.NewGuid().ToString() : opgid, keyPair);
         }
 
         public void CloseSession()
