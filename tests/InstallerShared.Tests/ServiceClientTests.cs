@@ -77,6 +77,7 @@ namespace InstallerShared.Tests
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "svc6-" + Guid.NewGuid().ToString("N"));
         private readonly string m_opgid = "test-" + Guid.NewGuid().ToString("N");
         private readonly ListLogger m_log = new ListLogger();
+        private string m_httpsPort = "55556";
 
         public ServiceClientTests(CloudServicesFixture services)
         {
@@ -97,6 +98,7 @@ namespace InstallerShared.Tests
 
         public void Dispose()
         {
+            ProcessUtil.RunProcessCommandWaitForExit("netsh.exe", "http delete sslcert ipport=0.0.0.0:" + m_httpsPort);
             Directory.Delete(m_dir, true);
             File.Delete(Path.Combine(m_services.StateDir, "tunnels", m_opgid));
             X509Certificate2 ca = new X509Certificate2(File.ReadAllBytes(Path.Combine(m_services.StateDir, "ca.crt")));
@@ -166,6 +168,7 @@ namespace InstallerShared.Tests
             Assert.Equal("123", Assert.Throws<IPPException>(() => data.SetCustomerId(null)).ErrorCode);
             data.SetCustomerId("2002");
             data.GetCertificateCreateTunnel();
+            m_httpsPort = data.Properties.GetProperty("OPGHTTPSPORT");
 
             string opgid = data.Properties.GetProperty("OPGID");
             Assert.Equal(m_opgid, opgid);
