@@ -30,7 +30,14 @@ namespace CloudServices
             Host(new TunnelManager(stateDir, settings["SshHost"], int.Parse(settings["SshPort"]), int.Parse(settings["RemotePortStart"])),
                 typeof(ITunnelManagerService), string.Format("http://{0}:{1}/TunnelManager", address, settings["TunnelManagerPort"]));
             Listen(address, int.Parse(settings["SshPort"]), "SSH-2.0-OpenSSH_stand-in\r\n");
-            Listen(address, int.Parse(settings["UpdatePort"]), null);
+            try
+            {
+                Listen(address, int.Parse(settings["UpdatePort"]), null);
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
+            {
+                Console.WriteLine("Port " + settings["UpdatePort"] + " already has a listener for the update hosts");
+            }
             Console.WriteLine("Cloud services stand-in ready, state in " + stateDir);
             Thread.Sleep(Timeout.Infinite);
         }

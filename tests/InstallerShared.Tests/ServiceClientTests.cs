@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
@@ -19,21 +20,31 @@ using Xunit;
 
 namespace InstallerShared.Tests
 {
-    /// <summary>Starts the cloud services stand-in (stubs/CloudServices) unless it already listens.</summary>
+    /// <summary>Runs a copy of the cloud services stand-in (stubs/CloudServices) on free ports.</summary>
     public sealed class CloudServicesFixture : IDisposable
     {
         public static readonly string Root = FindRoot();
         public readonly string StateDir = Path.Combine(Environment.GetEnvironmentVariable("OPG_STUB_DIR") ?? "/tmp/opg-stubs", "cloud");
+        public readonly Dictionary<string, int> Ports = new Dictionary<string, int>();
+        private readonly string m_copy = Path.Combine(Path.GetTempPath(), "cloud6-" + Guid.NewGuid().ToString("N"));
         private readonly Process m_process;
 
         public CloudServicesFixture()
         {
-            if (Listening(38081))
+            CopyFolder(Path.Combine(Root, "stubs/CloudServices/bin/Debug"), m_copy);
+            XmlDocument config = new XmlDocument();
+            config.Load(Path.Combine(m_copy, "CloudServices.exe.config"));
+            foreach (string key in new[] { "CertificateManagerPort", "TunnelManagerPort", "SshPort" })
             {
-                return;
+                TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                Ports[key] = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                ((XmlElement)config.SelectSingleNode("//add[@key='" + key + "']")).SetAttribute("value", Ports[key].ToString());
             }
-            m_process = Process.Start(new ProcessStartInfo("mono", Path.Combine(Root, "stubs/CloudServices/bin/Debug/CloudServices.exe")) { UseShellExecute = false });
-            for (int i = 0; i < 120 && !(Listening(38081) && Listening(38082)); i++)
+            config.Save(Path.Combine(m_copy, "CloudServices.exe.config"));
+            m_process = Process.Start(new ProcessStartInfo("mono", Path.Combine(m_copy, "CloudServices.exe")) { UseShellExecute = false });
+            for (int i = 0; i < 120 && !(Ports.Values.All(Listening) && Listening(443)); i++)
             {
                 System.Threading.Thread.Sleep(250);
             }
@@ -41,7 +52,19 @@ namespace InstallerShared.Tests
 
         public void Dispose()
         {
-            m_process?.Kill();
+            m_process.Kill();
+            m_process.WaitForExit();
+            Directory.Delete(m_copy, true);
+        }
+
+        public static void CopyFolder(string source, string dest)
+        {
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(dest, file.Substring(source.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
         }
 
         private static bool Listening(int port)
@@ -83,9 +106,11 @@ namespace InstallerShared.Tests
         {
             m_services = services;
             GlobalDataStore.Instance.Log = m_log;
-            CopyFolder(Path.Combine(CloudServicesFixture.Root, "examples/ConfigureExample/instance"), m_dir);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPGInstaller.config"), Path.Combine(m_dir, "OPGInstaller.config"));
-            CopyFolder(Path.Combine(m_dir, "OpenSSH"), Path.Combine(m_dir, "PreRequisitesInstaller/OpenSSH"));
+            CloudServicesFixture.CopyFolder(Path.Combine(CloudServicesFixture.Root, "examples/ConfigureExample/instance"), m_dir);
+            File.WriteAllText(Path.Combine(m_dir, "OPGInstaller.config"), File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPGInstaller.config"))
+                .Replace(":38081/", ":" + services.Ports["CertificateManagerPort"] + "/").Replace(":38082/", ":" + services.Ports["TunnelManagerPort"] + "/")
+                .Replace(":38022", ":" + services.Ports["SshPort"]));
+            CloudServicesFixture.CopyFolder(Path.Combine(m_dir, "OpenSSH"), Path.Combine(m_dir, "PreRequisitesInstaller/OpenSSH"));
             string config = Path.Combine(m_dir, ServiceConfig);
             File.WriteAllText(config, File.ReadAllText(config).Replace("example-gateway-1", m_opgid));
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
@@ -176,8 +201,8 @@ namespace InstallerShared.Tests
             Assert.True(StoreHas(opgid));
             Assert.Equal(File.ReadAllText(Path.Combine(m_services.StateDir, "tunnels", opgid)).Split(' ')[0], data.Properties.GetProperty("REMOTEPORT"));
             Assert.Equal(opgid + "@127.0.0.1", data.Properties.GetProperty("REMOTEHOST"));
-            Assert.Equal("38022", data.Properties.GetProperty("SSHPORT"));
-            Assert.StartsWith("[127.0.0.1]:38022 ssh-rsa ", File.ReadAllText(Path.Combine(install, "OpenSSH/bin/ssh_known_hosts")));
+            Assert.Equal(m_services.Ports["SshPort"].ToString(), data.Properties.GetProperty("SSHPORT"));
+            Assert.StartsWith("[127.0.0.1]:" + m_services.Ports["SshPort"] + " ssh-rsa ", File.ReadAllText(Path.Combine(install, "OpenSSH/bin/ssh_known_hosts")));
             Assert.True(File.Exists(Path.Combine(install, "OpenSSH/bin/id_rsa1")));
         }
 
@@ -193,8 +218,8 @@ namespace InstallerShared.Tests
             Assert.Equal(m_opgid, data.Properties.GetProperty("OPGID"));
             Assert.True(File.Exists(Path.Combine(data.InstallDir, "OpenSSH/bin/id_rsa1")));
             Assert.Equal(m_opgid, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex/Galbemex Installer/opgid-")));
-            Assert.Equal("127.0.0.1:38022", data.Properties.GetProperty("SSH_CLUSTER_ADDRESSES"));
-            Assert.Equal("http://127.0.0.1:38082/TunnelManager", data.Properties.GetProperty("TUNNEL_MANAGER_ENDPOINT"));
+            Assert.Equal("127.0.0.1:" + m_services.Ports["SshPort"], data.Properties.GetProperty("SSH_CLUSTER_ADDRESSES"));
+            Assert.Equal("http://127.0.0.1:" + m_services.Ports["TunnelManagerPort"] + "/TunnelManager", data.Properties.GetProperty("TUNNEL_MANAGER_ENDPOINT"));
         }
 
         [Fact]
@@ -220,9 +245,9 @@ namespace InstallerShared.Tests
         public void UnreachableServices_TunnelManagerIs117AndCertificateManagerFaultsPassThrough()
         {
             UninstallData uninstall = new UninstallData { Properties = new DiagProperties() };
-            uninstall.TunnelManagerProxy = new TunnelManagerUtility(new ProxyClientContext(new Uri("http://127.0.0.1:38099/TunnelManager")));
+            uninstall.TunnelManagerProxy = new TunnelManagerUtility(new ProxyClientContext(new Uri("http://127.0.0.1:1/TunnelManager")));
             NewInstallData data = NewInstall("one@example.com", "Secret1", "LIC-ONE");
-            data.Properties.SetProperty("WRAPPER_ENDPOINT", "http://127.0.0.1:38099/CertificateManager");
+            data.Properties.SetProperty("WRAPPER_ENDPOINT", "http://127.0.0.1:1/CertificateManager");
             data.CreateWrapperProxy();
 
             Assert.Equal("117", Assert.Throws<IPPException>(() => uninstall.PingTM()).ErrorCode);
@@ -259,16 +284,6 @@ namespace InstallerShared.Tests
             bool found = store.Certificates.Find(X509FindType.FindBySubjectName, opgid, false).Count > 0;
             store.Close();
             return found;
-        }
-
-        private static void CopyFolder(string source, string dest)
-        {
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(dest, file.Substring(source.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
         }
 
         private class ListLogger : ILibLogger
