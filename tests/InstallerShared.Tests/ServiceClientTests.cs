@@ -126,12 +126,12 @@ namespace InstallerShared.Tests
             ProcessUtil.RunProcessCommandWaitForExit("netsh.exe", "http delete sslcert ipport=0.0.0.0:" + m_httpsPort);
             Directory.Delete(m_dir, true);
             File.Delete(Path.Combine(m_services.StateDir, "tunnels", m_opgid));
-            X509Certificate2 ca = new X509Certificate2(File.ReadAllBytes(Path.Combine(m_services.StateDir, "ca.crt")));
+            Org.BouncyCastle.X509.X509Certificate ca = DotNetUtilities.FromX509Certificate(new X509Certificate2(File.ReadAllBytes(Path.Combine(m_services.StateDir, "ca.crt"))));
             foreach (StoreName name in new[] { StoreName.My, StoreName.Root })
             {
                 X509Store store = new X509Store(name, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadWrite);
-                foreach (X509Certificate2 cert in store.Certificates.Cast<X509Certificate2>().Where(c => c.Issuer == ca.Subject).ToList())
+                foreach (X509Certificate2 cert in store.Certificates.Cast<X509Certificate2>().Where(c => IssuedBy(c, ca)).ToList())
                 {
                     store.Remove(cert);
                 }
@@ -275,6 +275,19 @@ namespace InstallerShared.Tests
             XmlDocument config = new XmlDocument();
             config.Load(Path.Combine(m_dir, ServiceConfig));
             return config.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']/@value").Value;
+        }
+
+        private static bool IssuedBy(X509Certificate2 certificate, Org.BouncyCastle.X509.X509Certificate ca)
+        {
+            try
+            {
+                DotNetUtilities.FromX509Certificate(certificate).Verify(ca.GetPublicKey());
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private static bool StoreHas(string opgid)
