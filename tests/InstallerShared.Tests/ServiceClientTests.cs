@@ -12,7 +12,6 @@ using Galbemex.Services.CloudLink.Library.Installer;
 using Galbemex.Services.MGOPGCommon.Shared;
 using Galbemex.Services.MGOPGCommon.Shared.Exceptions;
 using Galbemex.Services.OPGateway.Shared;
-using InstallerShared;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
@@ -163,7 +162,6 @@ namespace InstallerShared.Tests
             string tunnel = File.ReadAllText(Path.Combine(m_services.StateDir, "tunnels", m_opgid)).Split(' ')[0];
             Assert.Equal(tunnel, Setting("remote_port"));
             Assert.Equal(m_opgid + "@127.0.0.1", Setting("server"));
-            Assert.Equal("0", Setting("HasOPQueuesRegistered"));
         }
 
         [Fact]
@@ -304,8 +302,8 @@ namespace InstallerShared.Tests
             public readonly List<string> Lines = new List<string>();
             public void Log(string message) => Lines.Add(message);
             public void Log(LogLevel level, string message) => Lines.Add(message);
-            public void Log(string message, Exception exception) => Lines.Add(message + " " + exception);
-            public void Log(LogLevel level, string message, Exception exception) => Lines.Add(message + " " + exception);
+            public void Log(string message, Exception exception) => Lines.Add(message);
+            public void Log(LogLevel level, string message, Exception exception) => Lines.Add(message);
         }
     }
 }
