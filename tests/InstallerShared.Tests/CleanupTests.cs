@@ -144,12 +144,11 @@ namespace InstallerShared.Tests
         /// <summary>An instance configured against the stand-in, with its service, queues and applications.</summary>
         private void Install(string dir, string opgid, string service, int amqPort, string inst)
         {
-            Directory.CreateDirectory(Path.Combine(dir, "OpenSSH", "bin"));
-            var settings = new[] { "OPGID", opgid, "OPGPort", "" + QueueTests.FreePort(), "OPGHttpsPort", "" + QueueTests.FreePort(), "remote_port", "", "server", "", "HasOPQueuesRegistered", "0", "ActiveMQPort", "" + amqPort };
-            File.WriteAllText(Path.Combine(dir, Config), "<configuration><appSettings>" + string.Concat(Enumerable.Range(0, 7).Select(i => "<add key='" + settings[2 * i] + "' value='" + settings[2 * i + 1] + "'/>")) + "</appSettings></configuration>");
+            CloudServicesFixture.CopyFolder(Path.Combine(CloudServicesFixture.Root, "examples/ConfigureExample/instance"), dir);
+            File.WriteAllText(Path.Combine(dir, Config), File.ReadAllText(Path.Combine(dir, Config)).Replace("example-gateway-1", opgid)
+                .Replace("</appSettings>", "<add key=\"ActiveMQPort\" value=\"" + amqPort + "\" /></appSettings>"));
             File.WriteAllText(Path.Combine(dir, "OPGInstaller.config"), File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPGInstaller.config"))
                 .Replace(":38081/", ":" + m_ports["CertificateManagerPort"] + "/").Replace(":38082/", ":" + m_ports["TunnelManagerPort"] + "/").Replace(":38022", ":" + m_ports["SshPort"]));
-            File.WriteAllText(Path.Combine(dir, "OpenSSH", "bin", "ssh_config"), "Port 22\n");
             var keys = new RsaKeyPairGenerator();
             keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 2048));
             using (var writer = new StreamWriter(Path.Combine(dir, "OpenSSH", "bin", "id_rsa1")))

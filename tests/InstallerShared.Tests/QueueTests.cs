@@ -55,8 +55,7 @@ namespace InstallerShared.Tests
         {
             var port = FreePort();
             var conf = Directory.CreateDirectory(Path.Combine(m_dir, "amqsrc", "apache-activemq-5.19.7", "conf")).FullName;
-            File.WriteAllText(Path.Combine(conf, "activemq.xml"), "<beans xmlns=\"http://www.springframework.org/schema/beans\"><broker xmlns=\"http://activemq.apache.org/schema/core\"><transportConnectors>"
-                + "<transportConnector name=\"openwire\" uri=\"tcp://127.0.0.1:" + port + "?maximumConnections=1000\"/></transportConnectors></broker></beans>");
+            File.WriteAllText(Path.Combine(conf, "activemq.xml"), "<beans><broker><transportConnectors><transportConnector name=\"openwire\" uri=\"tcp://127.0.0.1:" + port + "?maximumConnections=1000\"/></transportConnectors></broker></beans>");
             File.WriteAllText(Path.Combine(conf, "jetty-realm.properties"), "# user: password, role\nadmin: admin, admin\nuser: user, user\n");
             var preReq = Directory.CreateDirectory(Path.Combine(m_dir, "wix", "PreRequisitesInstaller")).FullName;
             ZipFile.CreateFromDirectory(Path.Combine(m_dir, "amqsrc"), Path.Combine(preReq, "apache-activemq-5.19.7-bin.zip"));
