@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 
-# msi.dll for DTF (issue 3), and the files that InstallVU runs from its own folder.
+# msi.dll for DTF, and the files that InstallVU runs from its own folder.
 mkdir -p lib ../001_InstallVU/bin/Debug
 gcc -shared -fPIC -O2 -Wall -o lib/libmsi.so libmsi/msi.c
 cp bin/ndp48-x86-x64-allos-enu.exe msi/GalbemexUpdateClientSetup.msi ../001_InstallVU/bin/Debug/
