@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using Galbemex.Services.MGOPGCommon.Shared;
+using Galbemex.Services.MGOPGCommon.Shared.Utilities;
 
 namespace Galbemex.Services.OPGateway.Utils
 {
@@ -31,11 +32,8 @@ namespace Galbemex.Services.OPGateway.Utils
         {
             try
             {
-                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadOnly);
-                var found = store.Certificates.Find(findType, findValue, false);
-                store.Close();
-                var keyFile = found.Count > 0 ? GetKeyFile(found[0]) : null;
+                var certificate = CertificatesClass.FindFirst(StoreName.My, StoreLocation.LocalMachine, findType, findValue, false);
+                var keyFile = certificate != null ? GetKeyFile(certificate) : null;
                 if (keyFile == null)
                 {
                     Logger?.Log(LogLevel.Error, " No private key file found for " + what);

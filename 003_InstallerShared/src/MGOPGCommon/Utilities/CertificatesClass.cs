@@ -9,30 +9,12 @@ namespace Galbemex.Services.MGOPGCommon.Shared.Utilities
     {
         public static bool CertificateExists(StoreName storeName, StoreLocation storeLocation, X509FindType findType, string findValue, bool validOnly)
         {
-            var store = new X509Store(storeName, storeLocation);
-            store.Open(OpenFlags.ReadOnly);
-            try
-            {
-                return store.Certificates.Find(findType, findValue, validOnly).Count > 0;
-            }
-            finally
-            {
-                store.Close();
-            }
+            return FindFirst(storeName, storeLocation, findType, findValue, validOnly) != null;
         }
 
         public static void DeleteCertificate(StoreLocation storeLocation, StoreName storeName, X509FindType findType, string findValue)
         {
-            var store = new X509Store(storeName, storeLocation);
-            store.Open(OpenFlags.ReadWrite);
-            try
-            {
-                store.RemoveRange(store.Certificates.Find(findType, findValue, false));
-            }
-            finally
-            {
-                store.Close();
-            }
+            DeleteFound(storeName, storeLocation, findType, findValue, false);
         }
 
         public static void DeleteCertificate(StoreLocation storeLocation, StoreName storeName, X509Certificate2 certificate)
@@ -42,6 +24,38 @@ namespace Galbemex.Services.MGOPGCommon.Shared.Utilities
             try
             {
                 store.Remove(certificate);
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
+        /// <summary>
+        /// The first matching certificate, or null when there is none.
+        /// </summary>
+        internal static X509Certificate2 FindFirst(StoreName storeName, StoreLocation storeLocation, X509FindType findType, string findValue, bool validOnly)
+        {
+            var store = new X509Store(storeName, storeLocation);
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                var found = store.Certificates.Find(findType, findValue, validOnly);
+                return found.Count > 0 ? found[0] : null;
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
+        internal static void DeleteFound(StoreName storeName, StoreLocation storeLocation, X509FindType findType, string findValue, bool validOnly)
+        {
+            var store = new X509Store(storeName, storeLocation);
+            store.Open(OpenFlags.ReadWrite);
+            try
+            {
+                store.RemoveRange(store.Certificates.Find(findType, findValue, validOnly));
             }
             finally
             {

@@ -14,16 +14,7 @@ namespace Galbemex.Services.MGOPGCommon.Shared.Utilities
 
         public static void DeleteAllServerPfxCertificateFromStore(StoreName storeName, StoreLocation storeLocation, X509FindType findType, string findValue, bool validOnly)
         {
-            var store = new X509Store(storeName, storeLocation);
-            store.Open(OpenFlags.ReadWrite);
-            try
-            {
-                store.RemoveRange(store.Certificates.Find(findType, findValue, validOnly));
-            }
-            finally
-            {
-                store.Close();
-            }
+            CertificatesClass.DeleteFound(storeName, storeLocation, findType, findValue, validOnly);
         }
 
         /// <summary>
@@ -31,17 +22,7 @@ namespace Galbemex.Services.MGOPGCommon.Shared.Utilities
         /// </summary>
         public static X509Certificate2 GetServerPfxCertificateFromStore(StoreName storeName, StoreLocation storeLocation, X509FindType findType, string findValue, bool validOnly)
         {
-            var store = new X509Store(storeName, storeLocation);
-            store.Open(OpenFlags.ReadOnly);
-            try
-            {
-                var found = store.Certificates.Find(findType, findValue, validOnly);
-                return found.Count > 0 ? found[0] : null;
-            }
-            finally
-            {
-                store.Close();
-            }
+            return CertificatesClass.FindFirst(storeName, storeLocation, findType, findValue, validOnly);
         }
     }
 }
