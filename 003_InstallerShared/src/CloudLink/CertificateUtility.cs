@@ -99,20 +99,9 @@ namespace Galbemex.Services.CloudLink.Library.Installer
                 return new X509Certificate2(pfxPath, pfxPass, flags);
             }
             AsymmetricCipherKeyPair keyPair = NewRsaKeyPair();
-            RsaKeyParameters publicKey = (RsaKeyParameters)keyPair.Public;
-            string publicKeyXml = "<RSAKeyValue><Modulus>" + Convert.ToBase64String(publicKey.Modulus.ToByteArrayUnsigned()) + "</Modulus><Exponent>" +
-                Convert.ToBase64String(publicKey.Exponent.ToByteArrayUnsigned()) + "</Exponent></RSAKeyValue>";
+            string publicKeyXml = new DotNetKeyPair((RsaKeyParameters)keyPair.Public).PublicKey;
             byte[] certificate = Call(cm => cm.IssueServerCertificate(credentials.Base64PublicCertificate, credentials.OPGCertKeyPair.OPGMachineFullName, publicKeyXml));
-
-            Pkcs12Store pfx = new Pkcs12StoreBuilder().Build();
-            pfx.SetKeyEntry("server", new AsymmetricKeyEntry(keyPair.Private),
-                new[] { new X509CertificateEntry(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate)) });
-            string password = Guid.NewGuid().ToString();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                pfx.Save(stream, password.ToCharArray(), new SecureRandom());
-                return new X509Certificate2(stream.ToArray(), password, flags);
-            }
+            return OpgCredentials.ToPfxCertificate(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate), keyPair.Private);
         }
 
         /// <summary>
@@ -163,16 +152,18 @@ namespace Galbemex.Services.CloudLink.Library.Installer
             m_factory = null;
         }
 
-        internal static bool IsIPPFault(FaultException e)
+        /// <summary>
+        /// The IPPException that the fault carries as its text, or null when it carries none.
+        /// </summary>
+        internal static IPPException IPPExceptionOf(FaultException e)
         {
             try
             {
-                IPPException.LoadFromXml(e.Message);
-                return true;
+                return IPPException.LoadFromXml(e.Message);
             }
             catch (Exception)
             {
-                return false;
+                return null;
             }
         }
 
@@ -208,9 +199,8 @@ namespace Galbemex.Services.CloudLink.Library.Installer
                 done = true;
                 return result;
             }
-            catch (FaultException e) when (IsIPPFault(e))
+            catch (FaultException e) when (IPPExceptionOf(e) is IPPException exception)
             {
-                IPPException exception = IPPException.LoadFromXml(e.Message);
                 if (exception.GetInitialCode() == "4002")
                 {
                     m_sessionId = null;

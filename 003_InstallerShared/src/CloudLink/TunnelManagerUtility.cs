@@ -73,9 +73,9 @@ namespace Galbemex.Services.CloudLink.Library.Installer
             {
                 return call(factory.CreateChannel());
             }
-            catch (FaultException e) when (CertificateUtility.IsIPPFault(e))
+            catch (FaultException e) when (CertificateUtility.IPPExceptionOf(e) is IPPException exception)
             {
-                throw IPPException.LoadFromXml(e.Message);
+                throw exception;
             }
             catch (TimeoutException e)
             {

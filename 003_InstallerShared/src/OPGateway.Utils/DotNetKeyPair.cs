@@ -1,3 +1,7 @@
+using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+
 namespace Galbemex.Services.OPGateway.Utils
 {
     /// <summary>
@@ -5,9 +9,13 @@ namespace Galbemex.Services.OPGateway.Utils
     /// </summary>
     public class DotNetKeyPair
     {
-        public DotNetKeyPair(string publicKey)
+        public DotNetKeyPair(RsaKeyParameters publicKey)
         {
-            PublicKey = publicKey;
+            using (var rsa = RSA.Create())
+            {
+                rsa.ImportParameters(DotNetUtilities.ToRSAParameters(publicKey));
+                PublicKey = rsa.ToXmlString(false);
+            }
         }
 
         public string PublicKey { get; private set; }

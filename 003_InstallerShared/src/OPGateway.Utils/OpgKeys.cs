@@ -1,11 +1,9 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
-using Org.BouncyCastle.Security;
 
 namespace Galbemex.Services.OPGateway.Utils
 {
@@ -27,11 +25,7 @@ namespace Galbemex.Services.OPGateway.Utils
             KeyPair = keyPair;
             OPGHostName = Dns.GetHostName();
             OPGMachineFullName = Dns.GetHostEntry(OPGHostName).HostName;
-            using (var rsa = RSA.Create())
-            {
-                rsa.ImportParameters(DotNetUtilities.ToRSAParameters((RsaKeyParameters)keyPair.Public));
-                OPGDotNetKeyPair = new DotNetKeyPair(rsa.ToXmlString(false));
-            }
+            OPGDotNetKeyPair = new DotNetKeyPair((RsaKeyParameters)keyPair.Public);
         }
 
         public string OPGID { get; private set; }
