@@ -32,15 +32,7 @@ namespace Galbemex.Services.OPGateway.Utils
 
         public string CheckActiveMQ()
         {
-            try
-            {
-                return ServiceCommand.QueryState(SERVICE_NAME);
-            }
-            catch (Exception e)
-            {
-                m_logger?.Log(LogLevel.Error, "Could not query the ActiveMQ service", e);
-                return "Unknown";
-            }
+            return ServiceCommand.QueryState(SERVICE_NAME, m_logger);
         }
 
         /// <summary>

@@ -29,15 +29,7 @@ namespace Galbemex.Services.OPGateway.Utils
 
         public string CheckMSMQ()
         {
-            try
-            {
-                return ServiceCommand.QueryState(MSMQ_SERVICE);
-            }
-            catch (Exception e)
-            {
-                m_logger?.Log(LogLevel.Error, "Could not query the MSMQ service", e);
-                return "Unknown";
-            }
+            return ServiceCommand.QueryState(MSMQ_SERVICE, m_logger);
         }
 
         public void StartMSMQService()
