@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Galbemex.Services.OPGateway.Utils;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 
@@ -28,14 +29,12 @@ namespace Galbemex.Services.OPGateway.OPIPPPlugin
         }
 
         /// <summary>
-        /// The folder of the gateway service exe: the service ImagePath without its quotes.
+        /// The folder of the gateway service exe: the service ImagePath without its quotes, read as
+        /// UpgradeData.GetOldInstallDir reads it.
         /// </summary>
         public static string GetOPGFolderPath()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(OPGServiceKey))
-            {
-                return Path.GetDirectoryName(key.GetValue("ImagePath").ToString().Trim('"'));
-            }
+            return Path.GetDirectoryName(new ModifyRegistry { SubKey = OPGServiceKey }.Read("ImagePath").Trim('"'));
         }
     }
 }
