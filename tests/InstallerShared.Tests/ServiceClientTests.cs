@@ -98,7 +98,7 @@ namespace InstallerShared.Tests
         private readonly CloudServicesFixture m_services;
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "svc6-" + Guid.NewGuid().ToString("N"));
         private readonly string m_opgid = "test-" + Guid.NewGuid().ToString("N");
-        private readonly ListLogger m_log = new ListLogger();
+        private readonly UtilTestLog m_log = new UtilTestLog();
         private string m_httpsPort = "55556";
 
         public ServiceClientTests(CloudServicesFixture services)
@@ -295,15 +295,6 @@ namespace InstallerShared.Tests
             bool found = store.Certificates.Find(X509FindType.FindBySubjectName, opgid, false).Count > 0;
             store.Close();
             return found;
-        }
-
-        private class ListLogger : ILibLogger
-        {
-            public readonly List<string> Lines = new List<string>();
-            public void Log(string message) => Lines.Add(message);
-            public void Log(LogLevel level, string message) => Lines.Add(message);
-            public void Log(string message, Exception exception) => Lines.Add(message);
-            public void Log(LogLevel level, string message, Exception exception) => Lines.Add(message);
         }
     }
 }
