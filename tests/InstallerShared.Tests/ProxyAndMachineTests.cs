@@ -67,8 +67,6 @@ namespace InstallerShared.Tests
             UtilTestFiles.WriteConfig(Path.Combine(dir, UtilTestFiles.ServiceConfig), "PROXYISUSED", "True", "PROXYIP", "127.0.0.1",
                 "PROXYPORT", "3128", "PROXYUSER", "proxyuser", "PROXYPASSWORDENCRYPTED", encrypted);
             var issuesDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex", "Galbemex Installer");
-            var madeDirs = new[] { issuesDir, Path.GetDirectoryName(issuesDir) }.Where(d => !Directory.Exists(d)).ToList();
-            Directory.CreateDirectory(issuesDir);
             try
             {
                 var properties = new DiagProperties();
@@ -105,7 +103,6 @@ namespace InstallerShared.Tests
             finally
             {
                 File.Delete(Path.Combine(issuesDir, "opgConfigFilePath.txt"));
-                madeDirs.ForEach(Directory.Delete);
                 Directory.Delete(dir, true);
             }
         }
