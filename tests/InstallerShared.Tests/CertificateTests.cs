@@ -12,6 +12,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -171,7 +172,18 @@ namespace InstallerShared.Tests
         {
             var generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            return generator.GenerateKeyPair();
+            // Mono's store hands a stored key to BoringSSL padded to the .NET lengths, and BoringSSL
+            // refuses it (HasPrivateKey false) when a part so padded starts with a zero byte: about one
+            // key in ten. Only keys whose private exponent and CRT parts fill their lengths are used.
+            while (true)
+            {
+                var keys = generator.GenerateKeyPair();
+                var key = (RsaPrivateCrtKeyParameters)keys.Private;
+                if (key.Exponent.BitLength > 1016 && new[] { key.DP, key.DQ, key.QInv }.All(part => part.BitLength > 504))
+                {
+                    return keys;
+                }
+            }
         }
 
         private static Org.BouncyCastle.X509.X509Certificate SelfSigned(string cn, AsymmetricCipherKeyPair keys)
