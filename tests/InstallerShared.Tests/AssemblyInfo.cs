@@ -15,9 +15,11 @@ namespace InstallerShared.Tests
     // (its logs go to Galbemex Installer\Log), and the library writes into it without making it.
     public class InstallerHostTestFramework : XunitTestFramework
     {
+        internal static readonly string InstallerDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex", "Galbemex Installer");
+
         public InstallerHostTestFramework(IMessageSink messageSink) : base(messageSink)
         {
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex", "Galbemex Installer"));
+            Directory.CreateDirectory(InstallerDataDir);
         }
     }
 }

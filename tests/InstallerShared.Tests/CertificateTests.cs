@@ -23,7 +23,7 @@ namespace InstallerShared.Tests
     public class CertificateTests : IDisposable
     {
         private static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        private static readonly string OpgidFile = Path.Combine(CommonData, "Galbemex", "Galbemex Installer", "opgid-");
+        private static readonly string OpgidFile = Path.Combine(InstallerHostTestFramework.InstallerDataDir, "opgid-");
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "certtests-" + Guid.NewGuid().ToString("N"));
         private readonly string m_opgid = "opgtest" + Guid.NewGuid().ToString("N");
         private readonly List<X509Certificate2> m_certificates = new List<X509Certificate2>();
@@ -69,7 +69,6 @@ namespace InstallerShared.Tests
             new OpgKeys(m_opgid, keys).SaveSSHPrivateKey(m_keyFile);
             var pfxPath = Path.Combine(m_dir, "OPGCert.pfx");
             File.WriteAllBytes(pfxPath, Pfx(m_opgid, keys));
-            Directory.CreateDirectory(Path.GetDirectoryName(OpgidFile));
             File.WriteAllText(OpgidFile, m_opgid);
             var credentials = new OpgCredentials(m_opgid, pfxPath, m_keyFile);
             credentials.ServerPfxCertificate = new X509Certificate2(Pfx(credentials.OPGCertKeyPair.OPGMachineFullName, NewKeys()), string.Empty, X509KeyStorageFlags.Exportable);

@@ -66,7 +66,7 @@ namespace InstallerShared.Tests
             var encrypted = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes("s3cret pass"), false));
             UtilTestFiles.WriteConfig(Path.Combine(dir, UtilTestFiles.ServiceConfig), "PROXYISUSED", "True", "PROXYIP", "127.0.0.1",
                 "PROXYPORT", "3128", "PROXYUSER", "proxyuser", "PROXYPASSWORDENCRYPTED", encrypted);
-            var issuesDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex", "Galbemex Installer");
+            var issuesDir = InstallerHostTestFramework.InstallerDataDir;
             try
             {
                 var properties = new DiagProperties();

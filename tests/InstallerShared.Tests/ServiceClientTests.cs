@@ -136,7 +136,7 @@ namespace InstallerShared.Tests
                 }
                 store.Close();
             }
-            string installerData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex/Galbemex Installer");
+            string installerData = InstallerHostTestFramework.InstallerDataDir;
             File.Delete(Path.Combine(installerData, "opgid-"));
             File.Delete(Path.Combine(installerData, "sshport.txt"));
         }
@@ -215,7 +215,7 @@ namespace InstallerShared.Tests
 
             Assert.Equal(m_opgid, data.Properties.GetProperty("OPGID"));
             Assert.True(File.Exists(Path.Combine(data.InstallDir, "OpenSSH/bin/id_rsa1")));
-            Assert.Equal(m_opgid, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galbemex/Galbemex Installer/opgid-")));
+            Assert.Equal(m_opgid, File.ReadAllText(Path.Combine(InstallerHostTestFramework.InstallerDataDir, "opgid-")));
             Assert.Equal("127.0.0.1:" + m_services.Ports["SshPort"], data.Properties.GetProperty("SSH_CLUSTER_ADDRESSES"));
             Assert.Equal("http://127.0.0.1:" + m_services.Ports["TunnelManagerPort"] + "/TunnelManager", data.Properties.GetProperty("TUNNEL_MANAGER_ENDPOINT"));
         }
