@@ -66,7 +66,7 @@ namespace InstallVU
 
                 var netFX4_8 = Path.Combine(appPath, "ndp48-x86-x64-allos-enu.exe");
                 // Uses the call without a timeout, and /norestart leaves any reboot for later.
-                ProcessUtil.ExecuteCommandNoTimeout($"{netFX4_8} /q /norestart");
+                ProcessUtil.ExecuteCommandNoTimeout($"\"{netFX4_8}\" /q /norestart");
             }
 
         }

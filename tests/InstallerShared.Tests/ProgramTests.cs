@@ -47,7 +47,8 @@ namespace InstallerShared.Tests
         [Fact]
         public void InstallVU_Main_ReplacesTheUpdateClientsBesideTheGatewayAndInstallsTheMissingFramework()
         {
-            string app = Directory.CreateDirectory(Path.Combine(m_dir, "app")).FullName;
+            // A space in the program's folder, as in Program Files.
+            string app = Directory.CreateDirectory(Path.Combine(m_dir, "Program Files")).FullName;
             foreach (var file in new[] { "InstallVU.exe", "InstallerShared.dll", "Microsoft.Deployment.WindowsInstaller.dll" })
             {
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(app, file));
