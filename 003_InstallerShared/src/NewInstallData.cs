@@ -791,8 +791,14 @@ namespace InstallerShared
                 m_opgCredentials = WriteOPGInstanceCertificate(vcg);
             }
 
-            // VCGNOCRED is 1 when no credentials could be found.
+            // VCGNOCRED is 1 when no credentials could be found; then there is no host name or
+            // server certificate to get.
             Properties.SetProperty("VCGNOCRED", m_opgCredentials != null ? "0" : "1");
+            if (m_opgCredentials == null)
+            {
+                m_certificateUtility?.CloseChannel();
+                return;
+            }
 
             Properties.SetProperty("HOSTNAME", m_opgCredentials.OPGCertKeyPair.OPGHostName);
             GlobalDataStore.Instance.Log.Log(" Got host name: " + m_opgCredentials.OPGCertKeyPair.OPGHostName);

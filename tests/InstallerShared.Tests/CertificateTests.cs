@@ -91,6 +91,11 @@ namespace InstallerShared.Tests
         [Fact]
         public void UpgradeAddsTheClientCertificateWithTheSshKeyAndItsPublicKeyEncryptsTheProxyPassword()
         {
+            // Before the instance holds a certificate, the server certificate step finds no credentials.
+            var noCredentials = new NewInstallData { InstallDir = m_dir, Properties = new DiagProperties() };
+            noCredentials.GetServerCertificateWrapper();
+            Assert.Equal("1", noCredentials.Properties.GetProperty("VCGNOCRED"));
+
             var keys = NewKeys();
             new OpgKeys(m_opgid, keys).SaveSSHPrivateKey(m_keyFile);
             File.WriteAllBytes(Path.Combine(m_dir, "cert_bytes"), SelfSigned(m_opgid, keys).GetEncoded());
