@@ -632,7 +632,8 @@ namespace InstallerShared
 
         public void SetUninstallOPGInstanceListTunnelUtility()
         {
-            if (UninstallOPGInstancesList == null || UninstallOPGInstancesList.Count <= 0) return;
+            // Without a proxy (CreateTMProxy failed) the instances get no tunnel utility.
+            if (TunnelManagerProxy == null || UninstallOPGInstancesList == null || UninstallOPGInstancesList.Count <= 0) return;
             foreach (var iolist in UninstallOPGInstancesList)
             {
                 iolist.SetTunnelUtility(TunnelManagerProxy);

@@ -79,7 +79,10 @@ namespace InstallerShared.Tests
                 store.RemoveRange(new X509Certificate2Collection(StoreCerts(name).Where(c => !m_oldCerts.Contains(c.Thumbprint)).ToArray()));
                 store.Close();
             }
-            File.Delete(Path.Combine(m_cloud, "apps", m_mainId));
+            foreach (var file in new[] { "tunnels", "apps" }.SelectMany(d => new[] { m_mainId, m_payId }.Select(id => Path.Combine(m_cloud, d, id))))
+            {
+                File.Delete(file);
+            }
             Environment.SetEnvironmentVariable("OPG_STUB_DIR", m_oldStubDir);
             Directory.Delete(m_dir, true);
         }
@@ -139,6 +142,21 @@ namespace InstallerShared.Tests
             Assert.Contains("RUNNING", QueueTests.Sc("query OPGatewayService"));
             Assert.Contains("FAILED 1060", QueueTests.Sc("query Payroll") + QueueTests.Sc("query ActiveMQ"));
             Assert.Equal(new[] { Exe, "OPGInstance_Payroll" }, Directory.GetFileSystemEntries(m_install, "*", SearchOption.AllDirectories).Select(Path.GetFileName).Distinct().OrderBy(f => f, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void Reinstall_WithTunnelManagerUnreachableKeepsTheTunnelsAndStillRemovesTheRest()
+        {
+            var installerConfig = Path.Combine(m_install, "OPGInstaller.config");
+            File.WriteAllText(installerConfig, File.ReadAllText(installerConfig).Replace(":" + m_ports["TunnelManagerPort"] + "/", ":1/"));
+            m_props.Old["INSTALLDIR"] = m_install;
+
+            GlobalDataStore.Instance.UninstallDataProp.TryRemoveOldDataUninstall();
+
+            Assert.Equal("1", m_props.GetProperty("UNINSTALLERROR"));
+            Assert.Equal("1", m_props.GetProperty("REINSTALLDATADELETED"));
+            Assert.Equal(new[] { true, true, true, true }, Tunnels());
+            Assert.False(InStore(m_mainId) || InStore(m_payId));
         }
 
         /// <summary>An instance configured against the stand-in, with its service, queues and applications.</summary>
