@@ -768,7 +768,8 @@ namespace InstallerShared
             {
                 if (e.GetInitialCode().Equals("4002"))
                 {
-                    m_opgCredentials = RecreateGetCertificateSession(custID);
+                    // The retry keeps the instance's own keys and OPGID.
+                    m_opgCredentials = MakeWebCall(() => m_certificateUtility.GetCertificate(custID, keys));
                 }
                 else
                 {
@@ -1036,7 +1037,7 @@ namespace InstallerShared
         {
             return MakeWebCall(() =>
             {
-                return m_certificateUtility.GetCertificate(custID, (string)null, (string)null, (string)null);
+                return m_certificateUtility.GetCertificate(custID, GivenOPGID, GivenCertPath, GivenCertPass);
             });
         }
 

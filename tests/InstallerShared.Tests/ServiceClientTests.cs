@@ -225,10 +225,7 @@ namespace InstallerShared.Tests
         {
             NewInstallData data = NewInstall("one@example.com", "Secret1", "LIC-ONE");
             data.CallWrapper();
-            foreach (string session in Directory.GetFiles(Path.Combine(m_services.StateDir, "sessions")))
-            {
-                File.SetLastWriteTimeUtc(session, DateTime.UtcNow.AddDays(-1));
-            }
+            ExpireSessions();
 
             data.GetCustomersWrapper();
             data.SetCustomerId(null);
@@ -237,6 +234,23 @@ namespace InstallerShared.Tests
             Assert.Equal("1001", data.CustomerId);
             Assert.Equal("122", Assert.Throws<IPPException>(() => data.SetCustomerId("2001")).ErrorCode);
             Assert.Contains(m_log.Lines, l => l.Contains("Called StartSession"));
+
+            // The certificate asked for again in a new session is still for the given gateway ID.
+            data.GetCustomersWrapper();
+            ExpireSessions();
+            data.GivenOPGID = m_opgid;
+            data.InstallDir = Path.Combine(m_dir, "install/");
+            data.GetCertificate();
+
+            Assert.Equal(m_opgid, data.Properties.GetProperty("OPGID"));
+        }
+
+        private void ExpireSessions()
+        {
+            foreach (string session in Directory.GetFiles(Path.Combine(m_services.StateDir, "sessions")))
+            {
+                File.SetLastWriteTimeUtc(session, DateTime.UtcNow.AddDays(-1));
+            }
         }
 
         [Fact]
