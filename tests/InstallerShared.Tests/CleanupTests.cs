@@ -79,7 +79,7 @@ namespace InstallerShared.Tests
                 store.RemoveRange(new X509Certificate2Collection(StoreCerts(name).Where(c => !m_oldCerts.Contains(c.Thumbprint)).ToArray()));
                 store.Close();
             }
-            foreach (var file in new[] { "tunnels", "apps" }.SelectMany(d => new[] { m_mainId, m_payId }.Select(id => Path.Combine(m_cloud, d, id))))
+            foreach (var file in TunnelFiles())
             {
                 File.Delete(file);
             }
@@ -188,7 +188,13 @@ namespace InstallerShared.Tests
 
         private bool[] Tunnels()
         {
-            return new[] { "tunnels", "apps" }.SelectMany(d => new[] { m_mainId, m_payId }.Select(id => File.Exists(Path.Combine(m_cloud, d, id)))).ToArray();
+            return TunnelFiles().Select(File.Exists).ToArray();
+        }
+
+        /// <summary>The stand-in's tunnel and application files of both gateways.</summary>
+        private IEnumerable<string> TunnelFiles()
+        {
+            return new[] { "tunnels", "apps" }.SelectMany(d => new[] { m_mainId, m_payId }.Select(id => Path.Combine(m_cloud, d, id)));
         }
 
         private static string[] RabbitQueues()
