@@ -33,7 +33,7 @@ namespace InstallVU
             // If the gateway service is not installed, nothing is removed or installed.
             if (CheckMachineUtility.IsOPGServiceInstalled())
             {
-                string appPath = (Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName));
+                string appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
                 
                 var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                                     "Galbemex\\Galbemex Installer\\Log");
@@ -43,10 +43,10 @@ namespace InstallVU
                 string downloadPath;
                 // Every product found under this code is uninstalled first, so no older version
                 // stays beside the new one.
-                var productInstalleds = CheckMachineUtility.GetListProductsInstalled("{A7FD94ED-3418-4B6D-BDDC-9A3D8C71084F}");
-                foreach (var productInstalled in productInstalleds)
+                var installedProducts = CheckMachineUtility.GetListProductsInstalled("{A7FD94ED-3418-4B6D-BDDC-9A3D8C71084F}");
+                foreach (var installedProduct in installedProducts)
                 {
-                    uninstallCommand = $"msiexec.exe /X{productInstalled.ProductCode} /qn /l*v \"{Path.Combine(logPath, $"vuuninst{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.log")}\"";
+                    uninstallCommand = $"msiexec.exe /X{installedProduct.ProductCode} /qn /l*v \"{Path.Combine(logPath, $"vuuninst{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.log")}\"";
                     Console.WriteLine(ProcessUtil.ExecuteCommand(uninstallCommand));
                 }
                 string opgInstallPath = CheckMachineUtility.GetOPGFolderPath();

@@ -9,7 +9,7 @@ namespace Uninstall
 		{
 			// Fixed product code, wrapped in braces below to form the /X{code} argument msiexec
 			// expects; changing it uninstalls a different product or nothing.
-			string text = "AF8EDD04-1054-4A13-8C71-E7AB919E3CB8";
+			string productCode = "AF8EDD04-1054-4A13-8C71-E7AB919E3CB8";
 			try
 			{
 				Console.Title = "Uninstall";
@@ -25,20 +25,19 @@ namespace Uninstall
 				Console.WriteLine("Starting uninstall Galbemex Cloud Gateway service");
 				// Only exactly one argument is forwarded; with none or several, msiexec runs with
 				// no extra options.
-				bool flag = args.Length == 1;
-				if (flag)
+				if (args.Length == 1)
 				{
-					ProcessUtil.ExecuteCommandNoTimeout("msiexec.exe /X{" + text + "} " + args[0]);
+					ProcessUtil.ExecuteCommandNoTimeout("msiexec.exe /X{" + productCode + "} " + args[0]);
 				}
 				else
 				{
-					ProcessUtil.ExecuteCommandNoTimeout("msiexec.exe /X{" + text + "}");
+					ProcessUtil.ExecuteCommandNoTimeout("msiexec.exe /X{" + productCode + "}");
 				}
 				Console.WriteLine("Executed uninstall Galbemex Cloud Gateway service");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Console.WriteLine(ex2);
+				Console.WriteLine(ex);
 			}
 		}
 	}
