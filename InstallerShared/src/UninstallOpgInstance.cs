@@ -8,7 +8,6 @@ using Galbemex.Services.MGOPGCommon.Shared.Exceptions;
 using Galbemex.Services.MGOPGCommon.Shared.Utilities;
 using Galbemex.Services.OPGateway.Shared;
 using Galbemex.Services.OPGateway.Utils;
-using IBasicLibLogger = Galbemex.Services.MGOPGCommon.Shared.IBasicLibLogger;
 using LogLevel = Galbemex.Services.MGOPGCommon.Shared.LogLevel;
 
 namespace InstallerShared
@@ -25,7 +24,7 @@ namespace InstallerShared
 		private TunnelManagerUtility m_tunnelUtility;
 		private OpgCredentials m_opgCredentials;
 		private OpgKeys m_opgKeys;
-		private int m_httsport;
+		private int m_httpsPort;
 
 		public string InstName { get; set; }
 		public string DisplayName { get; set; }
@@ -64,7 +63,7 @@ namespace InstallerShared
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error initializing UninstallInstance data for " + instanceDir + ":", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error initializing UninstallInstance data for " + instanceDir + ":", e);
 				// Flags the whole uninstall as failed even though this constructor does not throw.
 				GlobalDataStore.Instance.UninstallDataProp.Properties.SetProperty("UNINSTALLERROR", "1");
 			}
@@ -86,7 +85,7 @@ namespace InstallerShared
 				GlobalDataStore.Instance.Log.Log("InstanceDir: " + this.InstanceDir);
 
 				m_opgCredentials = credentials;
-				m_httsport = httpsport;
+				m_httpsPort = httpsport;
 				this.SaveSettings = saveSettings;
 				this.HasOPQueues = hasOpQueues;
 
@@ -95,7 +94,7 @@ namespace InstallerShared
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error initializing UninstallInstance data for " + instanceDir + ":", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error initializing UninstallInstance data for " + instanceDir + ":", e);
 				GlobalDataStore.Instance.UninstallDataProp.Properties.SetProperty("UNINSTALLERROR", "1");
 			}
 		}
@@ -125,7 +124,7 @@ namespace InstallerShared
 					}
 					catch (Exception e)
 					{
-						((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Could not get VCG credentials from Windows store for " + this.InstanceDir, e);
+						GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Could not get VCG credentials from Windows store for " + this.InstanceDir, e);
 
 						// Keys are set before rethrowing, so if the outer catch swallows the
 						// error, DeleteOPGServerCertificate can still find the server certificate
@@ -167,7 +166,7 @@ namespace InstallerShared
 				}
 				opgid = FilesUtil.ReadStreamFile(opgidFilepath);
 				// Without a config file, the HTTPS port is assumed to be 55556.
-				m_httsport = 55556;
+				m_httpsPort = 55556;
 			}
 			else
 			{
@@ -187,7 +186,7 @@ namespace InstallerShared
 				}
 				opgid = m_opgInstance.GetOPGConfigSettingValue("OPGID");
 				GlobalDataStore.Instance.Log.Log("VCG ID: " + opgid);
-				m_httsport = Convert.ToInt32(m_opgInstance.GetOPGConfigSettingValue("OPGHttpsPort"));
+				m_httpsPort = Convert.ToInt32(m_opgInstance.GetOPGConfigSettingValue("OPGHttpsPort"));
 			}
 			return opgid;
 		}
@@ -230,11 +229,11 @@ namespace InstallerShared
 				{
 					throw;
 				}
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", ce);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", ce);
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", e);
 			}
 			return m_appInstances;
 		}
@@ -257,11 +256,11 @@ namespace InstallerShared
 				{
 					throw;
 				}
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", ce);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", ce);
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error getting OP App instances for " + this.InstanceDir + ":", e);
 			}
 		}
 
@@ -298,7 +297,7 @@ namespace InstallerShared
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error removing queue for VCG Instance " + this.InstName + ":", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error removing queue for VCG Instance " + this.InstName + ":", e);
 			}
 		}
 
@@ -316,12 +315,12 @@ namespace InstallerShared
 					GlobalDataStore.Instance.Log.Log("Deleted VCG Certificate: " + m_opgCredentials.OPGCertKeyPair.OPGID);
 				}
 				// The opgid file is removed even when no certificate was found in the store.
-				var opgid4Path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Galbemex\Galbemex Installer\opgid-" + this.InstName;
-				GlobalDataStore.Instance.UninstallDataProp.DeleteFileIfExist(opgid4Path);
+				var opgidPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Galbemex\Galbemex Installer\opgid-" + this.InstName;
+				GlobalDataStore.Instance.UninstallDataProp.DeleteFileIfExist(opgidPath);
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error removing certificate from store for VCG Instance " + this.InstName + ":", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error removing certificate from store for VCG Instance " + this.InstName + ":", e);
 			}
 		}
 
@@ -362,13 +361,13 @@ namespace InstallerShared
 			}
 			catch (Exception e)
 			{
-				((IBasicLibLogger)GlobalDataStore.Instance.Log).Log(LogLevel.Error, "Error removing server certificate from store for VCG:", e);
+				GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Error removing server certificate from store for VCG:", e);
 			}
 		}
 
 		private void UnbindServerCertWithHTTPSPort()
 		{
-			var exitCode = ProcessUtil.RunProcessCommandWaitForExit(Path.Combine(Environment.SystemDirectory, "netsh.exe"), "http delete sslcert ipport=0.0.0.0:" + m_httsport);
+			var exitCode = ProcessUtil.RunProcessCommandWaitForExit(Path.Combine(Environment.SystemDirectory, "netsh.exe"), "http delete sslcert ipport=0.0.0.0:" + m_httpsPort);
 			GlobalDataStore.Instance.Log.Log(" VCG unbind port for https " + exitCode);
 
 		}
