@@ -113,13 +113,13 @@ namespace InstallerShared
 		/// number followed by a space, for example bytes {1, 208} become "1 208". An empty or null
 		/// password gives an empty line.
 		/// </summary>
-		private static string EncryptProxyPasswordForIssue(string plainTestPassword)
+		private static string EncryptProxyPasswordForIssue(string plainTextPassword)
 		{
 			var encryptedPassword = new StringBuilder();
 
-			if (!string.IsNullOrEmpty(plainTestPassword))
+			if (!string.IsNullOrEmpty(plainTextPassword))
 			{
-				var encryptedBytes = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(plainTestPassword),
+				var encryptedBytes = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(plainTextPassword),
 					Galbemex.Services.OPGateway.Utils.HttpProxyHelper.AditionalEntropy, DataProtectionScope.CurrentUser);
 				foreach (var someByte in encryptedBytes)
 				{

@@ -321,9 +321,9 @@ namespace InstallerShared
             SetEncryptedProxyPass(certificate.PublicKey.Key.ToXmlString(false));
         }
 
-        private void SetEncryptedProxyPass(string publickKey)
+        private void SetEncryptedProxyPass(string publicKey)
         {
-            string encryptedPass = EncryptUtility.EncryptText(publickKey, Properties.GetProperty("PROXYPASSWORD"));
+            string encryptedPass = EncryptUtility.EncryptText(publicKey, Properties.GetProperty("PROXYPASSWORD"));
             Properties.SetProperty("PROXYPASSWORDENCRYPTED", encryptedPass);
         }
 

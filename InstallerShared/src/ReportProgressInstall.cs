@@ -5,7 +5,7 @@ namespace InstallerShared
 {
     public class ReportProgressInstall : IReportProgress
     {
-        private readonly BackgroundWorker m_backgroundWorkerworker;
+        private readonly BackgroundWorker m_backgroundWorker;
 
         /// <summary>
         /// With no worker, ReportProgress does nothing, so the same steps can run outside a
@@ -13,16 +13,16 @@ namespace InstallerShared
         /// </summary>
         public ReportProgressInstall()
         {
-            m_backgroundWorkerworker = null;
+            m_backgroundWorker = null;
         }
         public ReportProgressInstall(BackgroundWorker worker)
         {
-            m_backgroundWorkerworker = worker;
+            m_backgroundWorker = worker;
         }
 
         public void ReportProgress(int stepNo)
         {
-            m_backgroundWorkerworker?.ReportProgress(stepNo);
+            m_backgroundWorker?.ReportProgress(stepNo);
         }
     }
 }

@@ -62,11 +62,11 @@ namespace InstallerShared
         /// <summary>
         /// Deletes OpenSSL 32 or 64
         /// </summary>
-        /// <param name="openSSL32"></param>
-        public void DeleteOpenSSLFolder(string openSSL32)
+        /// <param name="openSSLFolder"></param>
+        public void DeleteOpenSSLFolder(string openSSLFolder)
         {
             // delete openssl base
-            var binfolder = Path.GetFullPath(Path.Combine(openSSL32, "bin"));
+            var binfolder = Path.GetFullPath(Path.Combine(openSSLFolder, "bin"));
             // The order is files, then the innermost folder, then its parent. Each folder can only
             // be removed once what it holds is gone.
             if (Directory.Exists(binfolder))
@@ -80,8 +80,8 @@ namespace InstallerShared
                 DeleteFiles(binfolder, files);
                 DeleteFolderIfEmpty(binfolder);
             }
-            var inludefolder = Path.GetFullPath(Path.Combine(openSSL32, @"include\openssl"));
-            if (Directory.Exists(inludefolder))
+            var includeFolder = Path.GetFullPath(Path.Combine(openSSLFolder, @"include\openssl"));
+            if (Directory.Exists(includeFolder))
             {
                 var files = new List<string>
                     {
@@ -223,14 +223,14 @@ namespace InstallerShared
 
                             "x509v3.h"
                     };
-                DeleteFiles(inludefolder, files);
-                DeleteFolderIfEmpty(inludefolder);
+                DeleteFiles(includeFolder, files);
+                DeleteFolderIfEmpty(includeFolder);
             }
             // Checked only after include\openssl has been handled, so include is empty by then if
             // nothing foreign was added.
-            var includeOpenSSL = Path.GetFullPath(Path.Combine(openSSL32, @"include"));
+            var includeOpenSSL = Path.GetFullPath(Path.Combine(openSSLFolder, @"include"));
             DeleteFolderIfEmptyAndExists(includeOpenSSL);
-            var libOpenSSL = Path.GetFullPath(Path.Combine(openSSL32, @"lib"));
+            var libOpenSSL = Path.GetFullPath(Path.Combine(openSSLFolder, @"lib"));
             if (Directory.Exists(libOpenSSL))
             {
                 DeleteFileIfExist(Path.Combine(libOpenSSL,"libeay32.lib"));
@@ -238,9 +238,9 @@ namespace InstallerShared
                 DeleteFolderIfEmpty(libOpenSSL);
             }
 
-            DeleteFileIfExist(Path.Combine(openSSL32, "openssl.cnf"));
+            DeleteFileIfExist(Path.Combine(openSSLFolder, "openssl.cnf"));
             // The root folder goes last and stays if anything unlisted remains.
-            DeleteFolderIfEmpty(openSSL32);
+            DeleteFolderIfEmpty(openSSLFolder);
         }
 
         public void DeleteOpenSSLFolders(string opgServiceInstallDir)
@@ -465,12 +465,12 @@ namespace InstallerShared
             }
         }
 
-        private void DeleteFolderIfEmptyAndExists(string terminfoSSH)
+        private void DeleteFolderIfEmptyAndExists(string folderPath)
         {
-            if (!Directory.Exists(terminfoSSH)) return;
-            if (Directory.GetFiles(terminfoSSH).Length == 0 && Directory.GetDirectories(terminfoSSH).Length == 0)
+            if (!Directory.Exists(folderPath)) return;
+            if (Directory.GetFiles(folderPath).Length == 0 && Directory.GetDirectories(folderPath).Length == 0)
             {
-                Directory.Delete(terminfoSSH);
+                Directory.Delete(folderPath);
             }
 
         }
@@ -634,9 +634,9 @@ namespace InstallerShared
         {
             // Without a proxy (CreateTMProxy failed) the instances get no tunnel utility.
             if (TunnelManagerProxy == null || UninstallOPGInstancesList == null || UninstallOPGInstancesList.Count <= 0) return;
-            foreach (var iolist in UninstallOPGInstancesList)
+            foreach (var uninstallOPGInst in UninstallOPGInstancesList)
             {
-                iolist.SetTunnelUtility(TunnelManagerProxy);
+                uninstallOPGInst.SetTunnelUtility(TunnelManagerProxy);
 
             }
         }
@@ -675,7 +675,7 @@ namespace InstallerShared
             list.DeserializeOPGInstanceList(Properties.GetOldProperty("OPG_INSTANCES"));
             // The default service, OPGatewayService, and unnamed entries are never deleted. Quotes
             // are stripped so the name stays one sc argument.
-            foreach (var serv in list.ListOPGInstances.Select(b => b.InstName).Where(a => !string.IsNullOrEmpty(a) && a != "OPGatewayService"))
+            foreach (var serv in list.ListOPGInstances.Select(instance => instance.InstName).Where(name => !string.IsNullOrEmpty(name) && name != "OPGatewayService"))
             {
                 try
                 {

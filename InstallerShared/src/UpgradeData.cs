@@ -92,9 +92,9 @@ namespace InstallerShared
                         GlobalDataStore.Instance.UninstallDataProp.DeleteAllFolderIfExists(backupFolderPath);
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception restoreException)
                 {
-                    GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Update OpenSsh failed!", ex2);
+                    GlobalDataStore.Instance.Log.Log(LogLevel.Error, "Update OpenSsh failed!", restoreException);
                 }
             }
             LogOpenSshUpgradeResult(currentStep, ex);
@@ -318,19 +318,19 @@ namespace InstallerShared
         public void GetOPGPort()
         {
             TryGetOldPropertyFromConfig("OPGPORT", "OPGPort", false);
-            string string_value = Properties.GetProperty("OPGPORT");
+            string portValue = Properties.GetProperty("OPGPORT");
             bool getNewPort = false;
 
-            if (!string.IsNullOrEmpty(string_value))
+            if (!string.IsNullOrEmpty(portValue))
             {
                 int port = 0;
                 try
                 {
-                    port = Convert.ToInt32(string_value);
+                    port = Convert.ToInt32(portValue);
                 }
                 catch (Exception)
                 {
-                    GlobalDataStore.Instance.Log.Log(string.Format(" Can not get valid {1} from {0}", string_value, "OPGPort"));
+                    GlobalDataStore.Instance.Log.Log(string.Format(" Can not get valid {1} from {0}", portValue, "OPGPort"));
                 }
                 // Unparsable text leaves port at 0. Any port below 55555 is replaced with a free
                 // port at or above 55555, as chosen by GetFreePort.
@@ -346,9 +346,9 @@ namespace InstallerShared
             if (getNewPort)
             {
                 GlobalDataStore.Instance.Log.Log(" Getting new port for OPG");
-                string_value = ServiceUtil.GetFreePort(55555).ToString(CultureInfo.InvariantCulture);
-                GlobalDataStore.Instance.Log.Log(string.Format(" {1}: {0}", string_value, "OPGPort"));
-                Properties.SetProperty("OPGPORT", string_value);
+                portValue = ServiceUtil.GetFreePort(55555).ToString(CultureInfo.InvariantCulture);
+                GlobalDataStore.Instance.Log.Log(string.Format(" {1}: {0}", portValue, "OPGPort"));
+                Properties.SetProperty("OPGPORT", portValue);
             }
         }
 
@@ -370,16 +370,16 @@ namespace InstallerShared
         private void GetOldBoolValue(string propName, string configProp, string defaultVal)
         {
             TryGetOldPropertyFromConfig(propName, configProp, false);
-            string string_value = Properties.GetProperty(propName);
+            string value = Properties.GetProperty(propName);
 
-            if (string.IsNullOrEmpty(string_value))
+            if (string.IsNullOrEmpty(value))
             {
                 Properties.SetProperty(propName, defaultVal);
             }
             else
             {
                 // Anything other than exactly "1" or "0", such as "true", is reset to the default.
-                if (string_value != "1" && string_value != "0")
+                if (value != "1" && value != "0")
                 {
                     Properties.SetProperty(propName, defaultVal);
                 }
